@@ -3,7 +3,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.ServiceProcess;
-using CMITech.UMXClient;
 using Newtonsoft.Json;
 using System.Data.Odbc;
 using System.Security;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
-using CMITech.UMXClient;
 using Npgsql;
 using System.Data;
 using Newtonsoft.Json;
