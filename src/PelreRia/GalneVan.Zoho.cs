@@ -1,18 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
 using System.ServiceProcess;
+using RenvelioCollectRawConsole;
 
 namespace PelreRia
 {
-    // The host of the Zoho classes (namespace RenvelioCollectRawConsole) in the collection cycle.
+    // The host of the Zoho classes (namespace RenvelioCollectRawConsole) in the collection cycle:
+    // step 4 collects from Zoho People, step 6 posts and pushes.
     public partial class GalneVan : ServiceBase
     {
+        private ZohoEmployeeMapper zohoMapper;
+        private DataTable zohoEmployees = new DataTable();
+
         private void CollectZohoPunches()
         {
-            WriteErrorToEventLog("Zoho", "CollectZohoPunches: not joined yet");
+            // The settings are read again every cycle: the collector's checkpoint is saved through
+            // SaveZohoSetting and read back from the store.
+            ZohoConfigStore.Load(objDatafunction.GettingDatasetUsingParameter(new SqlParameter[] { }, "Proc_TA_GetZohoConfiguration"), null);
+            foreach (string warning in ZohoConfigStore.LoadWarnings)
+            {
+                WriteErrorToEventLog("Zoho", warning);
+            }
+            ZohoApiCallLog.Execute = objDatafunction.ExecuteProcedure;
+            zohoEmployees = objDatafunction.GettingDatasetUsingParameter(new SqlParameter[] { }, "Proc_TA_AllActiveEmployees");
+            zohoMapper = new ZohoEmployeeMapper(zohoEmployees);
+            if (!ZohoAttendanceCollector.IsEnabled()) return;
+
+            ZohoAttendanceCollector collector = new ZohoAttendanceCollector(WriteErrorToEventLog, InsertRawDataDetails,
+                audit => Execute("Proc_TA_SaveZohoPunchAudit", audit.ToSqlParameters()),
+                regularization =>
+                {
+                    regularization.EmployeeCodeId = zohoMapper.Resolve(regularization.EmployeeId, regularization.EmployeeName);
+                    Execute("Proc_TA_SaveZohoRegularization", regularization.ToRequestSqlParameters());
+                },
+                wfh => Execute("Proc_TA_SaveZohoWfhRequest", wfh.ToSqlParameters()),
+                zohoMapper.Resolve,
+                SyncZohoEmployee,
+                leave => Execute("Proc_TA_SaveZohoLeaveRequest", leave.ToSqlParameters()),
+                SaveZohoSetting,
+                ListZohoEmployees);
+            collector.SaveLeaveBalances = (json, yearFrom, yearTo) => Execute("Proc_TA_SaveZohoLeaveBalances",
+                new SqlParameter("@Json", json), new SqlParameter("@YearFrom", yearFrom), new SqlParameter("@YearTo", yearTo));
+            collector.Collect();
         }
 
         private void PostToZoho()
         {
-            WriteErrorToEventLog("Zoho", "PostToZoho: not joined yet");
+            Func<string, object[], DataTable> procedure = objDatafunction.ExecuteProcedure;
+            // The manual-entry poster's own switches default to on, so it runs only with Zoho on.
+            if (ZohoAttendanceCollector.IsEnabled() && ZohoWfhManualEntryPoster.IsEnabled())
+            {
+                ZohoStep("ZohoWfhManualEntryPoster", () => new ZohoWfhManualEntryPoster(WriteErrorToEventLog, procedure).Post());
+            }
+            if (ZohoLeavePoster.IsEnabled())
+            {
+                ZohoStep("ZohoLeavePoster", () => new ZohoLeavePoster(WriteErrorToEventLog, procedure).Post());
+            }
+            ZohoStep("ZohoWorkModeRule", () => new ZohoWorkModeRule(WriteErrorToEventLog, procedure).Apply());
+            if (ZohoClockPusher.IsEnabled())
+            {
+                ZohoStep("ZohoClockPusher", () => new ZohoClockPusher(WriteErrorToEventLog, procedure, SaveZohoSetting).Push());
+            }
+        }
+
+        private void ZohoStep(string name, Action step)
+        {
+            try
+            {
+                step();
+            }
+            catch (Exception ex)
+            {
+                WriteErrorToEventLog("Zoho", name + " ; Error : " + ex.ToString());
+            }
+        }
+
+        // Writes the same store that ZohoConfigStore.Load reads.
+        private void SaveZohoSetting(string key, string value)
+        {
+            Execute("Proc_TA_SaveZohoConfiguration", new SqlParameter("@ConfigKey", key), new SqlParameter("@ConfigValue", value));
+        }
+
+        // Employees whose Zoho id is set, as Zoho id and employee code, in a stable order.
+        private IList<KeyValuePair<string, string>> ListZohoEmployees()
+        {
+            List<KeyValuePair<string, string>> list = new List<KeyValuePair<string, string>>();
+            foreach (DataRow row in zohoEmployees.Rows)
+            {
+                if (Convert.ToString(row["ZohoEmployeeId"]) != string.Empty)
+                {
+                    list.Add(new KeyValuePair<string, string>(Convert.ToString(row["ZohoEmployeeId"]), Convert.ToString(row["Employee_Code_Id"])));
+                }
+            }
+            return list;
+        }
+
+        private void SyncZohoEmployee(ZohoEmployeeRecord record)
+        {
+            throw new NotImplementedException("Zoho employee sync is not joined yet");
         }
     }
 }
