@@ -77,3 +77,18 @@ CREATE TABLE IF NOT EXISTS TA_Permission (
 -- the service's own settings rows.
 CREATE TABLE IF NOT EXISTS TA_Tbl_ZohoConfiguration (
   ConfigKey VARCHAR(200) PRIMARY KEY, ConfigValue TEXT);
+
+-- Zoho staging, written by the collector's handlers (GalneVan.Zoho.cs).
+CREATE TABLE IF NOT EXISTS TA_Tbl_ZohoPunchAudit (
+  EntryId VARCHAR(100) PRIMARY KEY, PunchType VARCHAR(20), EmployeeId VARCHAR(50), EmployeeCodeId VARCHAR(50),
+  PunchTime DATETIME, PunchLocation VARCHAR(500), PunchSource VARCHAR(50), AttendanceStatus VARCHAR(50),
+  SavedOn DATETIME DEFAULT CURRENT_TIMESTAMP);
+
+CREATE TABLE IF NOT EXISTS TA_Tbl_ZohoRegularization (
+  DetailId VARCHAR(100) PRIMARY KEY, RecordId VARCHAR(100), ZohoEmployeeId VARCHAR(50), EmployeeCodeId VARCHAR(50),
+  EmployeeName VARCHAR(200), RegDate DATE, CheckIn DATETIME, CheckOut DATETIME, Hours VARCHAR(20), Reason VARCHAR(500),
+  DayStatus VARCHAR(50), RecordStatus VARCHAR(50), AppliedOn DATETIME, ApprovedBy VARCHAR(200), RawData TEXT);
+
+CREATE TABLE IF NOT EXISTS TA_Tbl_ZohoWfhRequest (
+  ZohoRecordId VARCHAR(100) PRIMARY KEY, EmployeeId VARCHAR(50), FromDate DATE, ToDate DATE,
+  Reason VARCHAR(500), ApprovalStatus VARCHAR(50));
