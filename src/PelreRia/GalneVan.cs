@@ -73,11 +73,10 @@ namespace PelreRia
                                 gstrPreviousShiftEndTime = inClk_Date + " " + Convert.ToString(dtShiftSpecificRow.Rows[0]["Shift_EndTime"]);
                                 // A PM start with an AM end means the shift crosses midnight, so
                                 // the end moves to the next day. Example: 10:00 PM to 06:00 AM on
-                                // D ends at D+1 06:00. The check reads fixed character positions 9
-                                // and 10 of the combined text, so it depends on the date and time
-                                // text keeping that layout.
-                                if (gstrPreviousShiftStartTime.Substring(9, 2) == "PM" &&
-                                    gstrPreviousShiftEndTime.Substring(9, 2) == "AM")
+                                // D ends at D+1 06:00. The check compares the AM/PM of the parsed
+                                // start and end times.
+                                if (gdtmPreviousShiftStartTime.ToString("tt", CI) == "PM" &&
+                                    DateTime.Parse(gstrPreviousShiftEndTime, CI).ToString("tt", CI) == "AM")
                                 {
                                     gdtmPreviousShiftEndTime = DateTime.Parse(gstrPreviousShiftEndTime, CI).AddDays(1);
                                 }
@@ -242,8 +241,8 @@ namespace PelreRia
                             if (gstrNextDayIsWeeklyOff == string.Empty)
                             {
                                 gstrCurrentShiftEndTime = inClk_Date + " " + Convert.ToString(dtShiftSpecificRow.Rows[0]["Shift_EndTime"]);
-                                if (gstrCurrentShiftStartTime.Substring(9, 2) == "PM" &&
-                                    gstrCurrentShiftEndTime.Substring(9, 2) == "AM")
+                                if (gdtmCurrentShiftStartTime.ToString("tt", CI) == "PM" &&
+                                    DateTime.Parse(gstrCurrentShiftEndTime, CI).ToString("tt", CI) == "AM")
                                 {
                                     gdtmCurrentShiftEndTime = DateTime.Parse(gstrCurrentShiftEndTime, CI).AddDays(1);
                                 }
@@ -394,8 +393,8 @@ namespace PelreRia
                             if (gstrNextDayIsWeeklyOff == string.Empty)
                             {
                                 gstrNextShiftEndTime = inClk_Date + " " + Convert.ToString(dtShiftSpecificRow.Rows[0]["Shift_EndTime"]);
-                                if (gstrNextShiftStartTime.Substring(9, 2) == "PM" &&
-                                    gstrNextShiftEndTime.Substring(9, 2) == "AM")
+                                if (gdtmNextShiftStartTime.ToString("tt", CI) == "PM" &&
+                                    DateTime.Parse(gstrNextShiftEndTime, CI).ToString("tt", CI) == "AM")
                                 {
                                     gdtmNextShiftEndTime = DateTime.Parse(gstrNextShiftEndTime, CI).AddDays(1);
                                 }
