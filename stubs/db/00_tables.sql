@@ -47,16 +47,13 @@ CREATE TABLE IF NOT EXISTS TA_RawData (
   IsVoid TINYINT(1) NOT NULL DEFAULT 0, CreatedOn DATETIME DEFAULT CURRENT_TIMESTAMP,
   UNIQUE KEY UX_RawPunch (Clk_CardId, Clk_DeviceId, Clk_Date, Clk_Time));
 
--- In/out pair lines of a clock date (Clk_Date); Clk_EntryType is the insert's kind (I, O, IV, OV).
 CREATE TABLE IF NOT EXISTS TA_ClockDetails (
   Clk_Id BIGINT AUTO_INCREMENT PRIMARY KEY,
   Clk_EmpId VARCHAR(50), CompanyId INT NULL, Clk_Date DATE NULL,
   Clk_InDeviceId VARCHAR(50), Clk_InDate DATE, Clk_InTime TIME, Clk_InPunchType VARCHAR(30),
   Clk_OutDeviceId VARCHAR(50), Clk_OutDate DATE, Clk_OutTime TIME, Clk_OutPunchType VARCHAR(30),
   Clk_Remarks VARCHAR(500), Clk_User VARCHAR(100), Clk_Status VARCHAR(50),
-  PunchType_Remarks VARCHAR(50), Clk_EntryType VARCHAR(2),
-  InDateTime DATETIME AS (TIMESTAMP(Clk_InDate, Clk_InTime)) VIRTUAL,
-  OutDateTime DATETIME AS (TIMESTAMP(Clk_OutDate, Clk_OutTime)) VIRTUAL);
+  PunchType_Remarks VARCHAR(50), Clk_EntryType VARCHAR(2));
 
 CREATE TABLE IF NOT EXISTS TA_ProcessedData (
   Employee_Code_Id VARCHAR(50), Date DATE, Shift_Id INT,

@@ -2,6 +2,10 @@
 -- the raw punches to process, the device punch types, the clock details (in/out pair lines), the
 -- processed data (daily attendance), permission and leave (notes/service-procs.md #1-#26).
 -- Dates and times arrive as US text: "6/4/2024", "9:10:00 AM", "6/4/2024 9:10:00 AM".
+-- Clock-details lines belong to a clock date (Clk_Date); Clk_EntryType is the insert's kind (I, O, IV, OV).
+ALTER TABLE TA_ClockDetails ADD COLUMN IF NOT EXISTS InDateTime DATETIME AS (TIMESTAMP(Clk_InDate, Clk_InTime)) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS OutDateTime DATETIME AS (TIMESTAMP(Clk_OutDate, Clk_OutTime)) VIRTUAL;
+
 DELIMITER $$
 CREATE OR REPLACE FUNCTION Fn_TA_PunchTime(x VARCHAR(40)) RETURNS TIME DETERMINISTIC
   RETURN IF(TRIM(x) REGEXP '[AP]M$', STR_TO_DATE(TRIM(x), IF(TRIM(x) LIKE '%:%:%', '%h:%i:%s %p', '%h:%i %p')),

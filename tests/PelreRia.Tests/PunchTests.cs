@@ -17,7 +17,8 @@ namespace PelreRia.Tests
             // P1 works 9 AM-6 PM, P2 10 PM-6 AM; punches within 5 minutes of the same type are duplicates.
             Db.Sql("DELETE FROM TA_RawData; DELETE FROM TA_ClockDetails; DELETE FROM TA_ProcessedData; DELETE FROM TA_Shift;"
                 + "DELETE FROM TA_ShiftSettings; DELETE FROM TA_EmployeeShift; DELETE FROM TA_Device; DELETE FROM TA_DevicePunchType;"
-                + "DELETE FROM TA_Employee WHERE Employee_Code_Id IN ('P1', 'P2');"
+                + "DELETE FROM TA_Employee WHERE Employee_Code_Id IN ('P1', 'P2'); DELETE FROM TA_Holiday WHERE YEAR(HolidayDate) = 2024;"
+                + "DELETE FROM TA_Permission WHERE Employee_Code_Id IN ('P1', 'P2'); DELETE FROM TA_LeaveApplication WHERE Employee_Code_Id IN ('P1', 'P2');"
                 + "INSERT INTO TA_Shift (Shift_Id, Shift_StartTime, Shift_EndTime, Shift_GraceInTime, Shift_GraceOutTime)"
                 + " VALUES (1, '9:00 AM', '6:00 PM', '00:05', '00:05'), (2, '10:00 PM', '6:00 AM', '00:00', '00:00');"
                 + "INSERT INTO TA_ShiftSettings VALUES (-1, 1, '5');"
