@@ -38,7 +38,16 @@ namespace PelreRia
                 wfh => Execute("Proc_TA_SaveZohoWfhRequest", wfh.ToSqlParameters()),
                 zohoMapper.Resolve,
                 SyncZohoEmployee,
-                leave => Execute("Proc_TA_SaveZohoLeaveRequest", leave.ToSqlParameters()),
+                leave =>
+                {
+                    // MySql.Data needs every declared parameter: those the model leaves out when null go as NULL.
+                    List<SqlParameter> parameters = new List<SqlParameter>(leave.ToSqlParameters());
+                    foreach (string name in new[] { "@ZohoLeaveTypeId", "@ZohoType", "@LeaveUnit", "@EmployeeName", "@SessionFrom", "@SessionTo", "@DayDetails", "@DateOfRequest" })
+                    {
+                        if (!parameters.Exists(p => p.ParameterName == name)) parameters.Add(new SqlParameter(name, DBNull.Value));
+                    }
+                    Execute("Proc_TA_SaveZohoLeaveRequest", parameters.ToArray());
+                },
                 SaveZohoSetting,
                 ListZohoEmployees);
             collector.SaveLeaveBalances = (json, yearFrom, yearTo) => Execute("Proc_TA_SaveZohoLeaveBalances",
@@ -54,7 +63,10 @@ namespace PelreRia
             {
                 ZohoStep("ZohoWfhManualEntryPoster", () => new ZohoWfhManualEntryPoster(WriteErrorToEventLog, procedure).Post());
             }
-            if (ZohoLeavePoster.IsEnabled())
+            // Post() also maps leave types, keeps the leave policy and applies the staged balances when
+            // posting is off, so it runs when Zoho leave is read too, and only with Zoho on.
+            if (ZohoAttendanceCollector.IsEnabled() && (ZohoLeavePoster.IsEnabled()
+                || string.Equals(ZohoConfigStore.Get("Zoho_LeaveSyncEnabled"), "true", StringComparison.OrdinalIgnoreCase)))
             {
                 ZohoStep("ZohoLeavePoster", () => new ZohoLeavePoster(WriteErrorToEventLog, procedure).Post());
             }
