@@ -33,12 +33,12 @@ namespace PelreRia
             string strColDateTime, string strColDate, string strColTime, string strColType)//New Code Added for LogData Collection for all Branch
         {
             DateTime dtdatetime = new DateTime();
-            string strtimelog = string.Empty;
-            string strdatelog = string.Empty;
 
 
             foreach (DataRow dr in dtRdbmsRawData.Rows)
             {
+                string strtimelog = string.Empty;
+                string strdatelog = string.Empty;
                 // Rows with a null or empty reader, card or type are skipped entirely.
                 if (dr[strColReaderNo] != DBNull.Value && dr[strColCardNo] != DBNull.Value && dr[strColType] != DBNull.Value
                     && Convert.ToString(dr[strColReaderNo]) != string.Empty && Convert.ToString(dr[strColCardNo]) != string.Empty
@@ -164,12 +164,12 @@ namespace PelreRia
             string strColDateTime, string strColDate, string strColTime, string strcolType)//New Code Added for LogData Collection for all Branch
         {
             DateTime dtdatetime = new DateTime();
-            string strtimelog = string.Empty;
-            string strdatelog = string.Empty;
 
 
             foreach (DataRow dr in dtRdbmsRawData.Rows)
             {
+                string strtimelog = string.Empty;
+                string strdatelog = string.Empty;
                 // Only reader and card are required here.
                 if (dr[strColReaderNo] != DBNull.Value && dr[strColCardNo] != DBNull.Value
                     && Convert.ToString(dr[strColReaderNo]) != string.Empty && Convert.ToString(dr[strColCardNo]) != string.Empty)
