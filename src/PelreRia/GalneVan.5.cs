@@ -315,7 +315,7 @@ namespace PelreRia
             {
                 // A null Value, as opposed to DBNull, is sent as not supplied, so the procedure's
                 // declared defaults apply. Tag 'S' selects the read.
-                SqlParameter tag = new SqlParameter("@tag", 'S');
+                SqlParameter tag = new SqlParameter("@tag", "S");
                 SqlParameter ApiUrl = new SqlParameter("@Apiurl", null);
                 SqlParameter userName = new SqlParameter("@userName", null);
                 SqlParameter Password = new SqlParameter("@Password", null);
@@ -632,11 +632,11 @@ namespace PelreRia
                 SqlParameter DateOfBirthP = new SqlParameter("@DateOfBirth ", DBNull.Value);
                 SqlParameter DateOfBirth_RecordP = new SqlParameter("@DateOfBirth_Record ", DBNull.Value);
                 SqlParameter Blood_GroupP = new SqlParameter("@Blood_Group ", DBNull.Value);
-                SqlParameter Email_IdP = new SqlParameter("@Email_Id ", DBNull.Value);
+                SqlParameter Email_IdP = new SqlParameter("@Email_Id ", Email_Id);
                 SqlParameter Contact_AdressP = new SqlParameter("@Contact_Address ", DBNull.Value);
                 SqlParameter Permanent_AddressP = new SqlParameter("@Permanent_Address ", DBNull.Value);
-                SqlParameter Phone_NumberP = new SqlParameter("@Phone_Number ", DBNull.Value);
-                SqlParameter Mobile_NumberP = new SqlParameter("@Mobile_Number ", DBNull.Value);
+                SqlParameter Phone_NumberP = new SqlParameter("@Phone_Number ", Phone_Number);
+                SqlParameter Mobile_NumberP = new SqlParameter("@Mobile_Number ", Mobile_Number);
                 SqlParameter GenderP = new SqlParameter("@Gender ", DBNull.Value);
                 SqlParameter Marital_StatusP = new SqlParameter("@Marital_Status ", DBNull.Value);
                 SqlParameter NationalityP = new SqlParameter("@Nationality ", DBNull.Value);
