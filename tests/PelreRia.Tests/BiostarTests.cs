@@ -24,7 +24,7 @@ namespace PelreRia.Tests
                 { ""user_id"": ""1001"", ""name"": ""Alice"", ""user_title"": ""Engineer"", ""user_custom_fields"": [ { ""item"": ""Head Office"" } ] } ] }");
             Db.Sql("DELETE FROM TA_Employee WHERE Employee_Code_Id IN ('1001', '2001', '2002'); DELETE FROM TA_ImportMasterData;"
                 + "DELETE FROM TA_EmployeeErrorLog; DELETE FROM TA_OrgLevel; DELETE FROM TA_APIConfiguration;"
-                + "INSERT INTO TA_Employee (Employee_Code_Id, Emp_FirstName, IsDeleted) VALUES ('1001', 'Alice', 1);"
+                + "INSERT INTO TA_Employee (Employee_Code_Id, SwipeCardNo, Emp_FirstName) VALUES ('1001', 'C1001', 'Alice');"
                 + "CALL Proc_TA_InsertUpdateAPIConfiguration('I', @p0, 'admin', 'pw', 1, NULL)", prefix + "api/");
 
             using (var biostar = new Stubs.BiostarStandIn(prefix, data))
@@ -41,7 +41,7 @@ namespace PelreRia.Tests
             DataTable log = Db.Sql("SELECT EmployeeCode, Error FROM TA_EmployeeErrorLog ORDER BY Log_Id");
             Assert.Equal(2, log.Rows.Count);
             Assert.Equal("2002", log.Rows[0]["EmployeeCode"]);
-            Assert.Contains("Employee Code 1001 already exists", (string)log.Rows[1]["Error"]);
+            Assert.Equal("Employee Code already exists in Renvelio.", log.Rows[1]["Error"]);
         }
     }
 }
