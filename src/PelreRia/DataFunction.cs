@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.Data.Common;
@@ -37,14 +38,56 @@ namespace PelreRia
             command.Parameters.Add(parameter);
         }
 
-        private DataSet Fill(SqlParameter[] parameters, string storedProcedureName)
+        // The procedure's declared parameter names in order; null when no such procedure exists.
+        private static List<string> ParameterNames(DbConnection connection, string storedProcedureName)
+        {
+            using (DbCommand command = connection.CreateCommand())
+            {
+                command.CommandText = "SELECT p.PARAMETER_NAME FROM INFORMATION_SCHEMA.ROUTINES r LEFT JOIN INFORMATION_SCHEMA.PARAMETERS p"
+                    + " ON p.SPECIFIC_SCHEMA = r.ROUTINE_SCHEMA AND p.SPECIFIC_NAME = r.ROUTINE_NAME AND p.PARAMETER_MODE IS NOT NULL"
+                    + " WHERE (r.ROUTINE_SCHEMA = @db OR r.ROUTINE_CATALOG = @db) AND r.ROUTINE_NAME = @name ORDER BY p.ORDINAL_POSITION";
+                AddParameter(command, "db", connection.Database);
+                AddParameter(command, "name", storedProcedureName);
+                List<string> names = null;
+                using (DbDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        names = names ?? new List<string>();
+                        if (!reader.IsDBNull(0)) names.Add(reader.GetString(0).TrimStart('@'));
+                    }
+                }
+                return names;
+            }
+        }
+
+        // Named parameters, or positional args bound in the order of the declared parameters (more
+        // args than parameters throw ArgumentException before anything runs). A parameter left
+        // out gets NULL, so the procedure applies its own default.
+        private DataSet Fill(SqlParameter[] parameters, string storedProcedureName, object[] args = null)
         {
             using (DbConnection connection = Open())
             using (DbCommand command = CreateCommand(connection, storedProcedureName))
             {
-                foreach (SqlParameter parameter in parameters)
+                List<string> names = ParameterNames(connection, storedProcedureName) ?? new List<string>();
+                if (args != null && args.Length > names.Count)
+                {
+                    throw new ArgumentException(storedProcedureName + " takes " + names.Count + " arguments, not " + args.Length + ".");
+                }
+                List<string> supplied = new List<string>();
+                for (int i = 0; args != null && i < args.Length; i++)
+                {
+                    AddParameter(command, names[i], args[i]);
+                    supplied.Add(names[i]);
+                }
+                foreach (SqlParameter parameter in parameters ?? new SqlParameter[0])
                 {
                     AddParameter(command, parameter.ParameterName, parameter.Value);
+                    supplied.Add(parameter.ParameterName.Trim().TrimStart('@'));
+                }
+                foreach (string name in names)
+                {
+                    if (!supplied.Exists(s => string.Equals(s, name, StringComparison.OrdinalIgnoreCase))) AddParameter(command, name, null);
                 }
                 DbDataAdapter adapter = DbProviderFactories.GetFactory(settings.ProviderName).CreateDataAdapter();
                 adapter.SelectCommand = command;
@@ -54,6 +97,11 @@ namespace PelreRia
             }
         }
 
+        private static DataTable FirstTable(DataSet dataset)
+        {
+            return dataset.Tables.Count > 0 ? dataset.Tables[0] : new DataTable();
+        }
+
         public DataSet GetDatasetUsingParameter(SqlParameter[] parameters, string storedProcedureName)
         {
             return Fill(parameters, storedProcedureName);
@@ -61,8 +109,7 @@ namespace PelreRia
 
         public DataTable GettingDatasetUsingParameter(SqlParameter[] parameters, string storedProcedureName)
         {
-            DataSet dataset = Fill(parameters, storedProcedureName);
-            return dataset.Tables.Count > 0 ? dataset.Tables[0] : new DataTable();
+            return FirstTable(Fill(parameters, storedProcedureName));
         }
 
         public string GettingScalarValueUsingParameter(SqlParameter[] parameters, string storedProcedureName)
@@ -76,37 +123,10 @@ namespace PelreRia
             Fill(parameters, storedProcedureName);
         }
 
-        // Runs a procedure with its arguments in the order of its declared parameters; trailing
-        // parameters left out get NULL. More arguments than parameters throw ArgumentException
-        // before anything runs. An empty result keeps its columns.
+        // The Zoho classes' procedure runner: positional arguments; an empty result keeps its columns.
         public DataTable ExecuteProcedure(string storedProcedureName, object[] args)
         {
-            SqlParameter[] parameters;
-            using (DbConnection connection = Open())
-            using (DbCommand command = connection.CreateCommand())
-            {
-                command.CommandText = "SELECT p.PARAMETER_NAME FROM INFORMATION_SCHEMA.ROUTINES r LEFT JOIN INFORMATION_SCHEMA.PARAMETERS p"
-                    + " ON p.SPECIFIC_SCHEMA = r.ROUTINE_SCHEMA AND p.SPECIFIC_NAME = r.ROUTINE_NAME AND p.PARAMETER_MODE IS NOT NULL"
-                    + " WHERE (r.ROUTINE_SCHEMA = @db OR r.ROUTINE_CATALOG = @db) AND r.ROUTINE_NAME = @name ORDER BY p.ORDINAL_POSITION";
-                AddParameter(command, "db", connection.Database);
-                AddParameter(command, "name", storedProcedureName);
-                DataTable names = new DataTable();
-                using (DbDataReader reader = command.ExecuteReader())
-                {
-                    names.Load(reader);
-                }
-                int count = names.Select("PARAMETER_NAME IS NOT NULL").Length;
-                if (names.Rows.Count > 0 && (args ?? new object[0]).Length > count)
-                {
-                    throw new ArgumentException(storedProcedureName + " takes " + count + " arguments, not " + args.Length + ".");
-                }
-                parameters = new SqlParameter[count];
-                for (int i = 0; i < count; i++)
-                {
-                    parameters[i] = new SqlParameter { ParameterName = Convert.ToString(names.Rows[i][0]), Value = args != null && i < args.Length ? args[i] : null };
-                }
-            }
-            return GettingDatasetUsingParameter(parameters, storedProcedureName);
+            return FirstTable(Fill(null, storedProcedureName, args ?? new object[0]));
         }
     }
 }

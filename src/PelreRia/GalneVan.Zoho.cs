@@ -38,16 +38,7 @@ namespace PelreRia
                 wfh => Execute("Proc_TA_SaveZohoWfhRequest", wfh.ToSqlParameters()),
                 zohoMapper.Resolve,
                 SyncZohoEmployee,
-                leave =>
-                {
-                    // MySql.Data needs every declared parameter: those the model leaves out when null go as NULL.
-                    List<SqlParameter> parameters = new List<SqlParameter>(leave.ToSqlParameters());
-                    foreach (string name in new[] { "@ZohoLeaveTypeId", "@ZohoType", "@LeaveUnit", "@EmployeeName", "@SessionFrom", "@SessionTo", "@DayDetails", "@DateOfRequest" })
-                    {
-                        if (!parameters.Exists(p => p.ParameterName == name)) parameters.Add(new SqlParameter(name, DBNull.Value));
-                    }
-                    Execute("Proc_TA_SaveZohoLeaveRequest", parameters.ToArray());
-                },
+                leave => Execute("Proc_TA_SaveZohoLeaveRequest", leave.ToSqlParameters()),
                 SaveZohoSetting,
                 ListZohoEmployees);
             collector.SaveLeaveBalances = (json, yearFrom, yearTo) => Execute("Proc_TA_SaveZohoLeaveBalances",
