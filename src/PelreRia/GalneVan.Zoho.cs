@@ -54,7 +54,10 @@ namespace PelreRia
             {
                 ZohoStep("ZohoWfhManualEntryPoster", () => new ZohoWfhManualEntryPoster(WriteErrorToEventLog, procedure).Post());
             }
-            if (ZohoLeavePoster.IsEnabled())
+            // Post() also maps leave types, keeps the leave policy and applies the staged balances when
+            // posting is off, so it runs when Zoho leave is read too, and only with Zoho on.
+            if (ZohoAttendanceCollector.IsEnabled() && (ZohoLeavePoster.IsEnabled()
+                || string.Equals(ZohoConfigStore.Get("Zoho_LeaveSyncEnabled"), "true", StringComparison.OrdinalIgnoreCase)))
             {
                 ZohoStep("ZohoLeavePoster", () => new ZohoLeavePoster(WriteErrorToEventLog, procedure).Post());
             }
