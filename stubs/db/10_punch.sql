@@ -15,14 +15,16 @@ CREATE OR REPLACE FUNCTION Fn_TA_PunchDateTime(x VARCHAR(60)) RETURNS DATETIME D
   RETURN TIMESTAMP(STR_TO_DATE(SUBSTRING_INDEX(TRIM(x), ' ', 1), '%m/%d/%Y'),
                    COALESCE(Fn_TA_PunchTime(SUBSTRING(TRIM(x), LENGTH(SUBSTRING_INDEX(TRIM(x), ' ', 1)) + 2)), '0:00'))$$
 
--- The raw punches not yet processed, oldest first, with the employee whose card (or code) it is.
+-- The raw punches not yet processed, oldest first, with the employee whose card (or code) it is. A
+-- punch waits while its card has no employee with a shift on or before the punch's next day: the
+-- shift-window methods walk back over days without a shift until they find one.
 CREATE OR REPLACE PROCEDURE Proc_TA_GetRawDataForService()
-  SELECT r.Clk_Id, r.Clk_CardId, COALESCE((SELECT e.Employee_Code_Id FROM TA_Employee e
-           WHERE r.Clk_CardId IN (e.Employee_Code_Id, e.SwipeCardNo) LIMIT 1), r.Clk_CardId) AS Clk_EmpId,
-         r.Clk_DeviceId, DATE_FORMAT(r.Clk_Date, '%c/%e/%Y') AS Clk_Date,
-         DATE_FORMAT(TIMESTAMP(r.Clk_Date, r.Clk_Time), '%l:%i:%s %p') AS Clk_Time,
-         r.Clk_Type, r.Clk_Remarks, r.Clk_User, r.Clk_Status
-    FROM TA_RawData r WHERE r.Clk_Flag = 0 ORDER BY r.Clk_Date, r.Clk_Time, r.Clk_Id$$
+  SELECT r.Clk_Id, r.Clk_CardId, e.Employee_Code_Id AS Clk_EmpId, r.Clk_DeviceId, DATE_FORMAT(r.Clk_Date, '%c/%e/%Y') AS Clk_Date,
+         DATE_FORMAT(TIMESTAMP(r.Clk_Date, r.Clk_Time), '%l:%i:%s %p') AS Clk_Time, r.Clk_Type, r.Clk_Remarks, r.Clk_User, r.Clk_Status
+    FROM TA_RawData r JOIN TA_Employee e ON r.Clk_CardId IN (e.Employee_Code_Id, e.SwipeCardNo)
+   WHERE r.Clk_Flag = 0 AND (e.Shift_Id > 0 OR EXISTS (SELECT 1 FROM TA_EmployeeShift s
+           WHERE s.Employee_Code_Id = e.Employee_Code_Id AND s.Shift_Id > 0 AND s.ShiftDate <= r.Clk_Date + INTERVAL 1 DAY))
+   ORDER BY r.Clk_Date, r.Clk_Time, r.Clk_Id$$
 
 -- #1, #2: the punch type of a reader's clock type, and the remarks id of a clock type and punch type.
 CREATE OR REPLACE PROCEDURE Proc_Ta_CheckingSpecificDeviceAndPunchTypeStatus(IN inClk_DeviceId VARCHAR(50), IN inClk_Type VARCHAR(20))
