@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -35,7 +36,12 @@ namespace PelreRia
                     regularization.EmployeeCodeId = zohoMapper.Resolve(regularization.EmployeeId, regularization.EmployeeName);
                     Execute("Proc_TA_SaveZohoRegularization", regularization.ToRequestSqlParameters());
                 },
-                wfh => Execute("Proc_TA_SaveZohoWfhRequest", wfh.ToSqlParameters()),
+                wfh =>
+                {
+                    // EmployeeId is a Zoho id or, for On-Duty records, a code: stored as the code when it maps.
+                    wfh.EmployeeId = zohoMapper.Resolve(wfh.EmployeeId, null) ?? wfh.EmployeeId;
+                    Execute("Proc_TA_SaveZohoWfhRequest", wfh.ToSqlParameters());
+                },
                 zohoMapper.Resolve,
                 SyncZohoEmployee,
                 leave => Execute("Proc_TA_SaveZohoLeaveRequest", leave.ToSqlParameters()),
@@ -97,9 +103,39 @@ namespace PelreRia
             return list;
         }
 
+        // One Zoho employee record: links its Zoho id to the employee (by code, else e-mail or name),
+        // creating the employee first when it is missing and Zoho_EmployeeCreateMissing is on.
         private void SyncZohoEmployee(ZohoEmployeeRecord record)
         {
-            throw new NotImplementedException("Zoho employee sync is not joined yet");
+            string code = ZohoEmployeeMapper.ToRenvelioCode(record.EmployeeId);
+            string linked = LinkZohoEmployee(code, record);
+            if (linked == string.Empty && record.CreateIfMissing)
+            {
+                Hashtable htlevel = new Hashtable();
+                htlevel.Add("level0", ZohoDefault(record.Department, "Zoho_DefaultEmployeeDepartment"));
+                InsertMasterDataBiostarAPI(record.FullName, record.Email, record.Phone, record.Mobile, "All", code,
+                    (record.DateOfJoining ?? DateTime.Today).ToString("MM/dd/yyyy", CI), code,
+                    ZohoDefault(record.Designation, "Zoho_DefaultEmployeeDesignation"), htlevel);
+                linked = LinkZohoEmployee(code, record);
+            }
+            if (linked == string.Empty)
+            {
+                WriteErrorToEventLog("ZohoEmployeeSync", "Zoho employee " + record.EmployeeId + " (" + record.FullName + ") matches no employee"
+                    + (record.CreateIfMissing ? " and could not be created." : "; Zoho_EmployeeCreateMissing is off."));
+                return;
+            }
+            zohoMapper.RememberZohoId(record.EmployeeId, linked);
+        }
+
+        private string LinkZohoEmployee(string code, ZohoEmployeeRecord record)
+        {
+            return Scalar("Proc_TA_LinkZohoEmployee", new SqlParameter("@inEmployeeCode", code), new SqlParameter("@inZohoEmployeeId", record.EmployeeId),
+                new SqlParameter("@inEmail", record.Email), new SqlParameter("@inFirstName", record.FirstName), new SqlParameter("@inLastName", record.LastName));
+        }
+
+        private static string ZohoDefault(string value, string key)
+        {
+            return string.IsNullOrWhiteSpace(value) ? ZohoConfigStore.Get(key) ?? string.Empty : value;
         }
     }
 }
