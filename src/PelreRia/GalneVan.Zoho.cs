@@ -89,11 +89,12 @@ namespace PelreRia
             Execute("Proc_TA_SaveZohoConfiguration", new SqlParameter("@ConfigKey", key), new SqlParameter("@ConfigValue", value));
         }
 
-        // Employees whose Zoho id is set, as Zoho id and employee code, in a stable order.
+        // Employees whose Zoho id is set, as Zoho id and employee code, in a stable order; read again,
+        // as the employee sync earlier in the cycle may have linked some.
         private IList<KeyValuePair<string, string>> ListZohoEmployees()
         {
             List<KeyValuePair<string, string>> list = new List<KeyValuePair<string, string>>();
-            foreach (DataRow row in zohoEmployees.Rows)
+            foreach (DataRow row in objDatafunction.GettingDatasetUsingParameter(new SqlParameter[] { }, "Proc_TA_AllActiveEmployees").Rows)
             {
                 if (Convert.ToString(row["ZohoEmployeeId"]) != string.Empty)
                 {
