@@ -49,8 +49,9 @@ namespace PelreRia
         private void PostToZoho()
         {
             Func<string, object[], DataTable> procedure = objDatafunction.ExecuteProcedure;
-            // The manual-entry poster's own switches default to on, so it runs only with Zoho on.
-            if (ZohoAttendanceCollector.IsEnabled() && ZohoWfhManualEntryPoster.IsEnabled())
+            // The manual-entry poster's own switches default to on, so it runs only with Zoho on;
+            // Post() checks its WFH and regularization switches itself.
+            if (ZohoAttendanceCollector.IsEnabled())
             {
                 ZohoStep("ZohoWfhManualEntryPoster", () => new ZohoWfhManualEntryPoster(WriteErrorToEventLog, procedure).Post());
             }
