@@ -80,9 +80,9 @@ CREATE TABLE IF NOT EXISTS TA_Tbl_ZohoConfiguration (
 
 -- Zoho staging, written by the collector's handlers (GalneVan.Zoho.cs).
 CREATE TABLE IF NOT EXISTS TA_Tbl_ZohoPunchAudit (
-  EntryId VARCHAR(100) PRIMARY KEY, PunchType VARCHAR(20), EmployeeId VARCHAR(50), EmployeeCodeId VARCHAR(50),
+  EntryId VARCHAR(100), PunchType VARCHAR(20), EmployeeId VARCHAR(50), EmployeeCodeId VARCHAR(50),
   PunchTime DATETIME, PunchLocation VARCHAR(500), PunchSource VARCHAR(50), AttendanceStatus VARCHAR(50),
-  SavedOn DATETIME DEFAULT CURRENT_TIMESTAMP);
+  SavedOn DATETIME DEFAULT CURRENT_TIMESTAMP, PRIMARY KEY (EntryId, PunchType));
 
 CREATE TABLE IF NOT EXISTS TA_Tbl_ZohoRegularization (
   DetailId VARCHAR(100) PRIMARY KEY, RecordId VARCHAR(100), ZohoEmployeeId VARCHAR(50), EmployeeCodeId VARCHAR(50),

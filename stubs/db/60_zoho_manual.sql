@@ -3,10 +3,6 @@
 -- marks of what was posted, and the voiding of Zoho punches. An approved manual line reaches the
 -- clock details as a raw punch on its entrance terminal, which the cycle's punch processing takes.
 
--- The site's year settings; the poster stamps every line with the current one.
-CREATE TABLE IF NOT EXISTS TA_YearSetting (
-  YearSettings_Id INT PRIMARY KEY, Year_FromDate DATE, Year_ToDate DATE);
-
 -- Manual Time Entry: one In or one Out line each. RawPosted: the line is in TA_RawData.
 CREATE TABLE IF NOT EXISTS TA_ManualTimeEntry (
   ManualEntry_Id INT AUTO_INCREMENT PRIMARY KEY, Employee_Code_Id VARCHAR(50), EntryDate DATE,
@@ -46,8 +42,9 @@ CREATE OR REPLACE VIEW TA_View_ZohoWfhPendingDay AS
                        AND m.EntryDate = d.EntryDate AND m.EmployeeCodeId = d.EmployeeCodeId);
 
 DELIMITER $$
+-- The current year setting (TA_YearSettings, 50_zoho_leave.sql); the poster stamps every line with it.
 CREATE OR REPLACE PROCEDURE Proc_TA_SelectYearSetting()
-  SELECT YearSettings_Id FROM TA_YearSetting WHERE CURDATE() BETWEEN Year_FromDate AND Year_ToDate
+  SELECT YearSettings_Id FROM TA_YearSettings WHERE CURDATE() BETWEEN YearSettings_FromDate AND YearSettings_ToDate
    ORDER BY YearSettings_Id DESC LIMIT 1$$
 
 -- The terminal of the entrance for "In" or "Out".

@@ -1,39 +1,54 @@
 using System;
+using System.IO;
+using Stubs;
 using Xunit;
 
 namespace PelreRia.Tests
 {
     public class ZohoManualEntryTests
     {
+        private const string Url = "http://127.0.0.1:18563";
         private const string Clean = "DELETE FROM TA_Tbl_ZohoConfiguration; DELETE FROM TA_Employee; DELETE FROM TA_EmployeeShift; DELETE FROM TA_RawData;"
             + "DELETE FROM TA_ClockDetails; DELETE FROM TA_ProcessedData; DELETE FROM TA_ManualTimeEntry; DELETE FROM TA_Tbl_ZohoWfhManualEntry;"
             + "DELETE FROM TA_Tbl_ZohoRegManualEntry; DELETE FROM TA_Tbl_ZohoWfhRequest; DELETE FROM TA_Tbl_ZohoRegularization;"
-            + "DELETE FROM TA_Tbl_ZohoPunchAudit; DELETE FROM TA_Device; DELETE FROM TA_DevicePunchType; DELETE FROM TA_YearSetting;";
+            + "DELETE FROM TA_Tbl_ZohoPunchAudit; DELETE FROM TA_Device; DELETE FROM TA_DevicePunchType; DELETE FROM TA_YearSettings;";
 
         [Fact]
         public void ApprovedWfhDayAndRegularizationBecomeManualEntriesOnce()
         {
             DateTime wfhDay = DateTime.Today.AddDays(-1), regDay = DateTime.Today.AddDays(-2);
             // The regularization falls on the employee's weekly off, so a shift is allocated for it.
-            Db.Sql(Clean + "INSERT INTO TA_Tbl_ZohoConfiguration VALUES ('Zoho_Enabled', 'true');"
-                + "INSERT INTO TA_YearSetting VALUES (1, @p0 - INTERVAL 1 YEAR, @p0 + INTERVAL 1 YEAR);"
-                + "INSERT INTO TA_Employee (Employee_Code_Id, Shift_Id, WeeklyOff, ZohoEmployeeId) VALUES ('E1', 1, DAYNAME(@p2), 'Z1');"
+            Db.Sql(Clean + "INSERT INTO TA_YearSettings VALUES (1, @p0 - INTERVAL 1 YEAR, @p0 + INTERVAL 1 YEAR);"
+                + "INSERT INTO TA_Employee (Employee_Code_Id, Shift_Id, WeeklyOff, ZohoEmployeeId) VALUES ('E1', 1, DAYNAME(@p1), 'EMP1');"
                 + "INSERT INTO TA_Device (DeviceId, Direction, Entrance_Id) VALUES ('101', 'I', 1), ('102', 'O', 1);"
                 + "INSERT INTO TA_DevicePunchType (DeviceId, Clk_Type, PunchType) VALUES ('101', '0', 'In'), ('102', '1', 'Out');"
-                + "INSERT INTO TA_Tbl_ZohoWfhRequest VALUES ('W1', 'Z1', @p1, @p1, 'Home', 'Approved');"
-                + "INSERT INTO TA_Tbl_ZohoPunchAudit (EntryId, PunchType, EmployeeId, EmployeeCodeId, PunchTime, PunchSource)"
-                + " VALUES ('A1', 'In', 'Z1', 'E1', @p1 + INTERVAL 9 HOUR, 'Web'), ('A2', 'Out', 'Z1', 'E1', @p1 + INTERVAL 18 HOUR, 'Mobile');"
-                + "INSERT INTO TA_Tbl_ZohoRegularization (DetailId, RecordId, ZohoEmployeeId, EmployeeCodeId, RegDate, CheckIn, CheckOut, DayStatus)"
-                + " VALUES ('D1', 'R1', 'Z1', 'E1', @p2, @p2 + INTERVAL 8 HOUR, @p2 + INTERVAL 17 HOUR, 'Approved');",
-                DateTime.Today, wfhDay, regDay);
-
-            new GalneVan().RunCollectionCycle();
-            new GalneVan().RunCollectionCycle();
+                + "INSERT INTO TA_Tbl_ZohoConfiguration VALUES ('Zoho_Enabled', 'true'), ('Zoho_ClientId', 'c'), ('Zoho_ClientSecret', 's'),"
+                + " ('Zoho_RefreshToken', 'r'), ('Zoho_AccountsUrl', @p2), ('Zoho_PeopleApiUrl', @p3), ('Zoho_ApiBaseUrl', @p4),"
+                + " ('Zoho_ApiMode', 'Entries'), ('Zoho_LookbackDays', '3')", DateTime.Today, regDay, Url, Url + "/api", Url + "/people/api/v3");
+            string data = Path.GetTempFileName();
+            File.WriteAllText(data, "{\"employees\": [{\"Employee ID\": \"EMP1\"}],"
+                + " \"punches\": [{\"emp\": \"EMP1\", \"in\": \"today-1 09:02\", \"out\": \"today-1 18:05\", \"source\": \"Web\"}],"
+                + " \"wfh\": [{\"id\": \"W1\", \"emp\": \"EMP1\", \"from\": \"today-1\", \"status\": 1}],"
+                + " \"regularizations\": [{\"id\": \"R1\", \"emp\": \"EMP1\", \"date\": \"today-2\", \"in\": \"08:00\", \"out\": \"17:00\", \"status\": \"Approved\"}]}");
+            try
+            {
+                using (ZohoStandIn zoho = new ZohoStandIn(Url + "/", data))
+                {
+                    zoho.Start();
+                    new GalneVan().RunCollectionCycle();
+                    new GalneVan().RunCollectionCycle();
+                }
+            }
+            finally
+            {
+                Db.Sql("DELETE FROM TA_Tbl_ZohoConfiguration");
+                File.Delete(data);
+            }
 
             string lines = Convert.ToString(Db.Sql("SELECT GROUP_CONCAT(CONCAT(COALESCE(InDate, OutDate), ' ', COALESCE(InTime, OutTime), ' ', Status)"
                 + " ORDER BY COALESCE(InDate, OutDate) DESC, COALESCE(InTime, OutTime)) FROM TA_ManualTimeEntry WHERE Employee_Code_Id = 'E1'").Rows[0][0]);
             string w = wfhDay.ToString("yyyy-MM-dd"), r = regDay.ToString("yyyy-MM-dd");
-            Assert.Equal(w + " 09:00:00 Approved," + w + " 18:00:00 Approved," + r + " 08:00:00 Approved," + r + " 17:00:00 Approved", lines);
+            Assert.Equal(w + " 09:02:00 Approved," + w + " 18:05:00 Approved," + r + " 08:00:00 Approved," + r + " 17:00:00 Approved", lines);
             Assert.Equal(4L, Db.Sql("SELECT COUNT(*) FROM TA_RawData WHERE Clk_CardId = 'E1' AND Clk_DeviceId IN ('101', '102')").Rows[0][0]);
             Assert.Equal(1, Db.Sql("SELECT Shift_Id FROM TA_EmployeeShift WHERE Employee_Code_Id = 'E1' AND ShiftDate = @p0", regDay).Rows[0][0]);
         }
