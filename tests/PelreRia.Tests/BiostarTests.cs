@@ -1,8 +1,6 @@
 using System.Data;
 using System.Linq;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace PelreRia.Tests
@@ -12,10 +10,7 @@ namespace PelreRia.Tests
         [Fact]
         public void CycleImportsTheNewBiostarUserAndLogsTheOthers()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/", data = Path.GetTempFileName();
-            probe.Stop();
+            string prefix = Db.LoopbackUrl() + "/", data = Path.GetTempFileName();
             // A new user with a title and two levels, one without a title, one whose code the master already holds.
             File.WriteAllText(data, @"{ ""login"": { ""login_id"": ""admin"", ""password"": ""pw"" }, ""users"": [
                 { ""user_id"": ""2001"", ""name"": ""Carol"", ""start_datetime"": ""2024-03-01"", ""email"": ""carol@example.com"", ""phone"": ""5550201"",

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Stubs;
 using Xunit;
@@ -19,24 +18,15 @@ namespace PelreRia.Tests
             + "DELETE FROM TA_ImportMasterData WHERE Employee_Code = '77003';"
             + "DELETE FROM TA_Employee WHERE Employee_Code_Id IN ('77001', '77002', '77003');";
 
-        // Runs one cycle with Zoho on and the stand-in serving the data; extra holds more setting rows.
-        private static void RunCycle(string data, string extra)
+        // Runs one cycle with Zoho on and the stand-in serving the data, with more settings as key/value pairs.
+        private static void RunCycle(string data, params string[] settings)
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
             string file = Path.GetTempFileName();
             // Fixed times, so that the live and the history read see the same minute.
             File.WriteAllText(file, Regex.Replace(data, @"now-(\d+)", m => DateTime.Now.AddMinutes(-int.Parse(m.Groups[1].Value)).ToString("yyyy-MM-dd HH:mm")));
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZohoEmployeeLastSync.txt"));
-            Db.Sql("INSERT INTO TA_Tbl_ZohoConfiguration VALUES ('Zoho_Enabled', 'true'), ('Zoho_ClientId', @p0),"
-                + "('Zoho_ClientSecret', 'secret'), ('Zoho_RefreshToken', 'refresh'), ('Zoho_AccountsUrl', @p1),"
-                + "('Zoho_PeopleApiUrl', @p2), ('Zoho_ApiBaseUrl', @p3), ('Zoho_LeaveApiUrl', @p4)" + extra,
-                Guid.NewGuid().ToString(), url, url + "/api", url + "/people/api/v3", url + "/api/v2/leavetracker/leaves/records");
-            using (ZohoStandIn zoho = new ZohoStandIn(url + "/", file))
+            using (ZohoStandIn zoho = Db.StartZoho(file, new[] { "Zoho_Enabled", "true" }.Concat(settings).ToArray()))
             {
-                zoho.Start();
                 new GalneVan().RunCollectionCycle();
             }
             File.Delete(file);
@@ -53,7 +43,7 @@ namespace PelreRia.Tests
                     ""punches"": [{""emp"": ""ZC0177001"", ""in"": ""now-40"", ""out"": ""now-10""}, {""emp"": ""ZC0177002"", ""in"": ""now-30""},
                       {""emp"": ""ZC0177999"", ""in"": ""now-20""}],
                     ""regularizations"": [{""id"": ""R-1"", ""emp"": ""ZC0177002"", ""date"": ""today-2"", ""in"": ""09:00"", ""out"": ""17:30"", ""status"": ""Approved""}],
-                    ""wfh"": [{""id"": ""W-1"", ""emp"": ""ZC0177001"", ""from"": ""today-3"", ""status"": 1}]}", "");
+                    ""wfh"": [{""id"": ""W-1"", ""emp"": ""ZC0177001"", ""from"": ""today-3"", ""status"": 1}]}");
 
                 Assert.Equal("77001:2 77002:1", Db.Sql("SELECT GROUP_CONCAT(CONCAT(Clk_CardId, ':', n) ORDER BY Clk_CardId SEPARATOR ' ') FROM"
                     + " (SELECT Clk_CardId, COUNT(*) n FROM TA_RawData WHERE Clk_DeviceId = 'ZOHO' GROUP BY Clk_CardId) r").Rows[0][0]);
@@ -80,7 +70,7 @@ namespace PelreRia.Tests
                 RunCycle(@"{""employees"": [{""Employee ID"": ""ZC0177001"", ""First Name"": ""Alice"", ""Last Name"": ""Example""},
                       {""Employee ID"": ""ZC0177003"", ""First Name"": ""Cara"", ""Last Name"": ""New"", ""Department"": ""Operations""}],
                     ""punches"": [{""emp"": ""ZC0177003"", ""in"": ""now-30""}]}",
-                    ", ('Zoho_EmployeeSyncEnabled', 'true'), ('Zoho_EmployeeCreateMissing', 'true'), ('Zoho_DefaultEmployeeDesignation', 'Staff')");
+                    "Zoho_EmployeeSyncEnabled", "true", "Zoho_EmployeeCreateMissing", "true", "Zoho_DefaultEmployeeDesignation", "Staff");
 
                 Assert.Equal("77001:ZC0177001 77003:ZC0177003", Db.Sql("SELECT GROUP_CONCAT(CONCAT(Employee_Code_Id, ':', ZohoEmployeeId)"
                     + " ORDER BY Employee_Code_Id SEPARATOR ' ') FROM TA_Employee WHERE Employee_Code_Id IN ('77001', '77003')").Rows[0][0]);

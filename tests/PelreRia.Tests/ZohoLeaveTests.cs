@@ -1,7 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace PelreRia.Tests
@@ -11,24 +9,16 @@ namespace PelreRia.Tests
         [Fact]
         public void ZohoLeaveIsPostedAndFollowsItsCancellation()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
             string dataFile = Path.GetTempFileName();
-            Db.Sql("DELETE FROM TA_Tbl_ZohoConfiguration; DELETE FROM TA_Tbl_ZohoLeaveRequest; DELETE FROM TA_Tbl_ZohoLeaveBalance;"
+            Db.Sql("DELETE FROM TA_Tbl_ZohoLeaveRequest; DELETE FROM TA_Tbl_ZohoLeaveBalance;"
                 + "DELETE FROM TA_Tbl_ZohoLeaveTypeMap; DELETE FROM TA_LeaveType; DELETE FROM TA_LeavePolicy; DELETE FROM TA_LeavePolicyType;"
                 + "DELETE FROM TA_EmployeeLeavePolicy; DELETE FROM TA_EmployeeLeaveType; DELETE FROM TA_EmployeeLeaveBalance;"
                 + "DELETE FROM TA_LeaveApplication; DELETE FROM TA_YearSettings; DELETE FROM TA_Employee;"
                 + "INSERT INTO TA_Employee (Employee_Code_Id, Emp_FirstName, Emp_LastName, ZohoEmployeeId, Level1) VALUES ('E1', 'Alice', 'Example', 'EMP0412345', 'HQ');"
-                + "INSERT INTO TA_YearSettings (YearSettings_FromDate, YearSettings_ToDate) VALUES (MAKEDATE(YEAR(CURDATE()), 1), MAKEDATE(YEAR(CURDATE()) + 1, 1) - INTERVAL 1 DAY);"
-                + "INSERT INTO TA_Tbl_ZohoConfiguration VALUES ('Zoho_Enabled', 'true'), ('Zoho_LeaveSyncEnabled', 'true'), ('Zoho_LeavePostEnabled', 'true'),"
-                + " ('Zoho_ClientId', 'id'), ('Zoho_ClientSecret', 'secret'), ('Zoho_RefreshToken', 'token'), ('Zoho_AccountsUrl', @p0),"
-                + " ('Zoho_PeopleApiUrl', CONCAT(@p0, '/api')), ('Zoho_LeaveApiUrl', CONCAT(@p0, '/api/v2/leavetracker/leaves/records')),"
-                + " ('Zoho_LeaveSyncIntervalMinutes', '0'), ('Zoho_LeaveBalanceIntervalMinutes', '0')", url);
-            using (Stubs.ZohoStandIn zoho = new Stubs.ZohoStandIn(url + "/", dataFile))
+                + "INSERT INTO TA_YearSettings (YearSettings_FromDate, YearSettings_ToDate) VALUES (MAKEDATE(YEAR(CURDATE()), 1), MAKEDATE(YEAR(CURDATE()) + 1, 1) - INTERVAL 1 DAY);");
+            using (Db.StartZoho(dataFile, "Zoho_Enabled", "true", "Zoho_LeaveSyncEnabled", "true", "Zoho_LeavePostEnabled", "true",
+                "Zoho_LeaveSyncIntervalMinutes", "0", "Zoho_LeaveBalanceIntervalMinutes", "0"))
             {
-                zoho.Start();
                 File.WriteAllText(dataFile, Data("Approved", 1, 11));
                 new GalneVan().RunCollectionCycle();
                 Assert.Equal("Approved Pending 11.00", State());

@@ -7,7 +7,6 @@ namespace PelreRia.Tests
 {
     public class ZohoManualEntryTests
     {
-        private const string Url = "http://127.0.0.1:18563";
         private const string Clean = "DELETE FROM TA_Tbl_ZohoConfiguration; DELETE FROM TA_Employee; DELETE FROM TA_EmployeeShift; DELETE FROM TA_RawData;"
             + "DELETE FROM TA_ClockDetails; DELETE FROM TA_ProcessedData; DELETE FROM TA_ManualTimeEntry; DELETE FROM TA_Tbl_ZohoWfhManualEntry;"
             + "DELETE FROM TA_Tbl_ZohoRegManualEntry; DELETE FROM TA_Tbl_ZohoWfhRequest; DELETE FROM TA_Tbl_ZohoRegularization;"
@@ -21,10 +20,7 @@ namespace PelreRia.Tests
             Db.Sql(Clean + "INSERT INTO TA_YearSettings VALUES (1, @p0 - INTERVAL 1 YEAR, @p0 + INTERVAL 1 YEAR);"
                 + "INSERT INTO TA_Employee (Employee_Code_Id, Shift_Id, WeeklyOff, ZohoEmployeeId) VALUES ('E1', 1, DAYNAME(@p1), 'EMP1');"
                 + "INSERT INTO TA_Device (DeviceId, Direction, Entrance_Id) VALUES ('101', 'I', 1), ('102', 'O', 1);"
-                + "INSERT INTO TA_DevicePunchType (DeviceId, Clk_Type, PunchType) VALUES ('101', '0', 'In'), ('102', '1', 'Out');"
-                + "INSERT INTO TA_Tbl_ZohoConfiguration VALUES ('Zoho_Enabled', 'true'), ('Zoho_ClientId', 'c'), ('Zoho_ClientSecret', 's'),"
-                + " ('Zoho_RefreshToken', 'r'), ('Zoho_AccountsUrl', @p2), ('Zoho_PeopleApiUrl', @p3), ('Zoho_ApiBaseUrl', @p4),"
-                + " ('Zoho_ApiMode', 'Entries'), ('Zoho_LookbackDays', '3')", DateTime.Today, regDay, Url, Url + "/api", Url + "/people/api/v3");
+                + "INSERT INTO TA_DevicePunchType (DeviceId, Clk_Type, PunchType) VALUES ('101', '0', 'In'), ('102', '1', 'Out');", DateTime.Today, regDay);
             string data = Path.GetTempFileName();
             File.WriteAllText(data, "{\"employees\": [{\"Employee ID\": \"EMP1\"}],"
                 + " \"punches\": [{\"emp\": \"EMP1\", \"in\": \"today-1 09:02\", \"out\": \"today-1 18:05\", \"source\": \"Web\"}],"
@@ -32,9 +28,8 @@ namespace PelreRia.Tests
                 + " \"regularizations\": [{\"id\": \"R1\", \"emp\": \"EMP1\", \"date\": \"today-2\", \"in\": \"08:00\", \"out\": \"17:00\", \"status\": \"Approved\"}]}");
             try
             {
-                using (ZohoStandIn zoho = new ZohoStandIn(Url + "/", data))
+                using (Db.StartZoho(data, "Zoho_Enabled", "true", "Zoho_ApiMode", "Entries", "Zoho_LookbackDays", "3"))
                 {
-                    zoho.Start();
                     new GalneVan().RunCollectionCycle();
                     new GalneVan().RunCollectionCycle();
                 }

@@ -8,30 +8,24 @@ namespace PelreRia.Tests
 {
     public class ZohoPushTests
     {
-        private const string Url = "http://127.0.0.1:18479";
-
         [Fact]
         public void CyclePushesFirstAndLastDevicePunchOnceAndRetriesRefusedDay()
         {
             DateTime day = DateTime.Today.AddDays(-1), refused = DateTime.Today.AddDays(-2);
-            Db.Sql("DELETE FROM TA_Tbl_ZohoConfiguration; DELETE FROM TA_Tbl_ZohoClockPush;"
+            Db.Sql("DELETE FROM TA_Tbl_ZohoClockPush;"
                 + "DELETE FROM TA_RawData WHERE Clk_CardId IN ('P1', 'P2'); DELETE FROM TA_Employee WHERE Employee_Code_Id IN ('P1', 'P2');"
                 + "INSERT INTO TA_Employee (Employee_Code_Id, ZohoEmployeeId, WeeklyOff) VALUES ('P1', 'EMP1', 'None'), ('P2', 'EMP2', 'None');"
                 // P1: a Zoho reader punch before and a void punch after the device punches are not pushed.
                 + "INSERT INTO TA_RawData (Clk_CardId, Clk_DeviceId, Clk_Date, Clk_Time, Clk_Flag, IsVoid) VALUES"
                 + " ('P1', 'D1', @p0, '09:02', 0, 0), ('P1', 'D1', @p0, '13:00', 0, 0), ('P1', 'D1', @p0, '18:05', 0, 0),"
                 + " ('P1', 'ZOHO', @p0, '08:00', 0, 0), ('P1', 'D1', @p0, '19:00', 1, 1), ('P2', 'D1', @p0, '08:55', 0, 0),"
-                + " ('P2', 'D1', @p0, '17:30', 0, 0), ('P2', 'D1', @p1, '09:10', 0, 0), ('P2', 'D1', @p1, '17:00', 0, 0);"
-                + "INSERT INTO TA_Tbl_ZohoConfiguration VALUES ('Zoho_ClockPushEnabled', 'true'), ('Zoho_ClientId', 'c'),"
-                + " ('Zoho_ClientSecret', 's'), ('Zoho_RefreshToken', 'r'), ('Zoho_AccountsUrl', @p2), ('Zoho_PeopleApiUrl', @p3),"
-                + " ('Zoho_ClockPushEmployees', 'P1,P2')", day, refused, Url, Url + "/api");
+                + " ('P2', 'D1', @p0, '17:30', 0, 0), ('P2', 'D1', @p1, '09:10', 0, 0), ('P2', 'D1', @p1, '17:00', 0, 0);", day, refused);
             string data = Path.GetTempFileName();
             File.WriteAllText(data, "{\"employees\": [{\"Employee ID\": \"EMP1\"}, {\"Employee ID\": \"EMP2\"}], \"refusePush\": [\"today-2\"]}");
             try
             {
-                using (ZohoStandIn zoho = new ZohoStandIn(Url + "/", data))
+                using (ZohoStandIn zoho = Db.StartZoho(data, "Zoho_ClockPushEnabled", "true", "Zoho_ClockPushEmployees", "P1,P2"))
                 {
-                    zoho.Start();
 
                     new GalneVan().RunCollectionCycle();
 
