@@ -13,7 +13,6 @@ namespace PelreRia
     public partial class GalneVan : ServiceBase
     {
         private ZohoEmployeeMapper zohoMapper;
-        private DataTable zohoEmployees = new DataTable();
 
         private void CollectZohoPunches()
         {
@@ -25,8 +24,7 @@ namespace PelreRia
                 WriteErrorToEventLog("Zoho", warning);
             }
             ZohoApiCallLog.Execute = objDatafunction.ExecuteProcedure;
-            zohoEmployees = objDatafunction.GettingDatasetUsingParameter(new SqlParameter[] { }, "Proc_TA_AllActiveEmployees");
-            zohoMapper = new ZohoEmployeeMapper(zohoEmployees);
+            zohoMapper = new ZohoEmployeeMapper(objDatafunction.GettingDatasetUsingParameter(new SqlParameter[] { }, "Proc_TA_AllActiveEmployees"));
             if (!ZohoAttendanceCollector.IsEnabled()) return;
 
             ZohoAttendanceCollector collector = new ZohoAttendanceCollector(WriteErrorToEventLog, InsertRawDataDetails,
