@@ -91,58 +91,31 @@ namespace PelreRia
         // One collection cycle; each step logs its own failure and the next step still runs.
         public void RunCollectionCycle()
         {
-            try
+            RunStep("CollectRawData", "Loading shifts", delegate
             {
                 gdtShift = objDatafunction.GettingDatasetUsingParameter(new SqlParameter[] { }, "Proc_TA_GetShiftMasterForService");
                 gdtShiftSettings = objDatafunction.GettingDatasetUsingParameter(new SqlParameter[] { }, "Proc_TA_GetShiftSettingsForService");
                 tsMaxHoursNextDayIsWeeklyOff = TimeSpan.Parse(ConfigurationManager.AppSettings["MaxHoursNextDayIsWeeklyOff"], CI);
                 tsWeeklyOffStartHours_24HrsShift = TimeSpan.Parse(ConfigurationManager.AppSettings["WeeklyOffStartHours_24HrsShift"], CI);
-            }
-            catch (Exception ex)
-            {
-                WriteErrorToEventLog("CollectRawData", "Loading shifts ; Error : " + ex.ToString());
-            }
-            try
-            {
-                getSessionValueGlobally();
-            }
-            catch (Exception ex)
-            {
-                WriteErrorToEventLog("4.0SyncAttendanceService", "getSessionValueGlobally ; Error : " + ex.ToString());
-            }
-            try
-            {
-                CollectDevicePunches();
-            }
-            catch (Exception ex)
-            {
-                WriteErrorToEventLog("CollectRawData", "CollectDevicePunches ; Error : " + ex.ToString());
-            }
-            try
-            {
-                CollectZohoPunches();
-            }
-            catch (Exception ex)
-            {
-                WriteErrorToEventLog("Zoho", "CollectZohoPunches ; Error : " + ex.ToString());
-            }
-            try
-            {
-                ProcessRawPunches();
-            }
-            catch (Exception ex)
-            {
-                WriteErrorToEventLog("CollectRawData", "ProcessRawPunches ; Error : " + ex.ToString());
-            }
-            try
-            {
-                PostToZoho();
-            }
-            catch (Exception ex)
-            {
-                WriteErrorToEventLog("Zoho", "PostToZoho ; Error : " + ex.ToString());
-            }
+            });
+            RunStep("4.0SyncAttendanceService", "getSessionValueGlobally", getSessionValueGlobally);
+            RunStep("CollectRawData", "CollectDevicePunches", CollectDevicePunches);
+            RunStep("Zoho", "CollectZohoPunches", CollectZohoPunches);
+            RunStep("CollectRawData", "ProcessRawPunches", ProcessRawPunches);
+            RunStep("Zoho", "PostToZoho", PostToZoho);
             CollectorErrorLogger.Write("PelreRia", "Collection cycle finished", 0, EventLogEntryType.Information);
+        }
+
+        private void RunStep(string source, string name, Action step)
+        {
+            try
+            {
+                step();
+            }
+            catch (Exception ex)
+            {
+                WriteErrorToEventLog(source, name + " ; Error : " + ex.ToString());
+            }
         }
 
         public void WriteErrorToEventLog(string source, string message)

@@ -57,31 +57,19 @@ namespace PelreRia
             // Post() checks its WFH and regularization switches itself.
             if (ZohoAttendanceCollector.IsEnabled())
             {
-                ZohoStep("ZohoWfhManualEntryPoster", () => new ZohoWfhManualEntryPoster(WriteErrorToEventLog, procedure).Post());
+                RunStep("Zoho", "ZohoWfhManualEntryPoster", () => new ZohoWfhManualEntryPoster(WriteErrorToEventLog, procedure).Post());
             }
             // Post() also maps leave types, keeps the leave policy and applies the staged balances when
             // posting is off, so it runs when Zoho leave is read too, and only with Zoho on.
             if (ZohoAttendanceCollector.IsEnabled() && (ZohoLeavePoster.IsEnabled()
                 || string.Equals(ZohoConfigStore.Get("Zoho_LeaveSyncEnabled"), "true", StringComparison.OrdinalIgnoreCase)))
             {
-                ZohoStep("ZohoLeavePoster", () => new ZohoLeavePoster(WriteErrorToEventLog, procedure).Post());
+                RunStep("Zoho", "ZohoLeavePoster", () => new ZohoLeavePoster(WriteErrorToEventLog, procedure).Post());
             }
-            ZohoStep("ZohoWorkModeRule", () => new ZohoWorkModeRule(WriteErrorToEventLog, procedure).Apply());
+            RunStep("Zoho", "ZohoWorkModeRule", () => new ZohoWorkModeRule(WriteErrorToEventLog, procedure).Apply());
             if (ZohoClockPusher.IsEnabled())
             {
-                ZohoStep("ZohoClockPusher", () => new ZohoClockPusher(WriteErrorToEventLog, procedure, SaveZohoSetting).Push());
-            }
-        }
-
-        private void ZohoStep(string name, Action step)
-        {
-            try
-            {
-                step();
-            }
-            catch (Exception ex)
-            {
-                WriteErrorToEventLog("Zoho", name + " ; Error : " + ex.ToString());
+                RunStep("Zoho", "ZohoClockPusher", () => new ZohoClockPusher(WriteErrorToEventLog, procedure, SaveZohoSetting).Push());
             }
         }
 
