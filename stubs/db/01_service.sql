@@ -16,9 +16,9 @@ BEGIN
                     WHERE e.Employee_Code_Id = EmployeeCode OR e.SwipeCardNo = EmployeeCode LIMIT 1), 0) AS Shift_Id;
 END$$
 
+-- The reader paired with this one for the other direction (a reader that serves both is paired with itself).
 CREATE OR REPLACE PROCEDURE Proc_TA_GetEquivalentDeviceId(IN inClk_DeviceId VARCHAR(50), IN inType VARCHAR(1))
-  SELECT e.DeviceId FROM TA_Device d JOIN TA_Device e ON e.DeviceId = d.EquivalentDeviceId
-   WHERE d.DeviceId = inClk_DeviceId AND e.Direction = IF(inType = 'I', 'O', 'I')$$
+  SELECT EquivalentDeviceId AS DeviceId FROM TA_Device WHERE DeviceId = inClk_DeviceId AND EquivalentDeviceId <> ''$$
 
 CREATE OR REPLACE PROCEDURE Proc_TA_CheckForHoliday(IN inDate DATETIME)
   SELECT COUNT(*) > 0 AS IsHoliday FROM TA_Holiday WHERE HolidayDate = DATE(inDate)$$
