@@ -53,18 +53,17 @@ namespace PelreRia
         private void PostToZoho()
         {
             Func<string, object[], DataTable> procedure = objDatafunction.ExecuteProcedure;
-            // The manual-entry poster's own switches default to on, so it runs only with Zoho on;
-            // Post() checks its WFH and regularization switches itself.
+            // The manual-entry poster's own switches default to on, so the posters run only with Zoho
+            // on; Post() checks its WFH and regularization switches itself.
             if (ZohoAttendanceCollector.IsEnabled())
             {
                 RunStep("Zoho", "ZohoWfhManualEntryPoster", () => new ZohoWfhManualEntryPoster(WriteErrorToEventLog, procedure).Post());
-            }
-            // Post() also maps leave types, keeps the leave policy and applies the staged balances when
-            // posting is off, so it runs when Zoho leave is read too, and only with Zoho on.
-            if (ZohoAttendanceCollector.IsEnabled() && (ZohoLeavePoster.IsEnabled()
-                || string.Equals(ZohoConfigStore.Get("Zoho_LeaveSyncEnabled"), "true", StringComparison.OrdinalIgnoreCase)))
-            {
-                RunStep("Zoho", "ZohoLeavePoster", () => new ZohoLeavePoster(WriteErrorToEventLog, procedure).Post());
+                // The leave poster also maps leave types, keeps the leave policy and applies the staged
+                // balances when posting is off, so it runs when Zoho leave is read too.
+                if (ZohoLeavePoster.IsEnabled() || string.Equals(ZohoConfigStore.Get("Zoho_LeaveSyncEnabled"), "true", StringComparison.OrdinalIgnoreCase))
+                {
+                    RunStep("Zoho", "ZohoLeavePoster", () => new ZohoLeavePoster(WriteErrorToEventLog, procedure).Post());
+                }
             }
             RunStep("Zoho", "ZohoWorkModeRule", () => new ZohoWorkModeRule(WriteErrorToEventLog, procedure).Apply());
             if (ZohoClockPusher.IsEnabled())
