@@ -33,10 +33,12 @@ namespace PelreRia
                     GetCurrentDateShiftStartTimeEndTime(strEmpId, dtmDate.ToShortDateString(), strTime);
                     ResetWeeklyOffState();
                     GetNextDateShiftStartTimeEndTime(strEmpId, dtmDate.AddDays(1).ToShortDateString(), strTime);
-                    // The clock date is the day whose shift window holds the punch: the day before,
-                    // else the day after, else the punch's own day.
-                    gstrClockDate = (dtmPunch >= gdtmPreviousShiftStartTime && dtmPunch <= gdtmPreviousShiftEndTime ? dtmDate.AddDays(-1)
-                        : dtmPunch >= gdtmNextShiftStartTime && dtmPunch <= gdtmNextShiftEndTime ? dtmDate.AddDays(1) : dtmDate).ToShortDateString();
+                    // The clock date is the day whose shift window is nearest the punch (0 inside it): the
+                    // punch's own day, else the day before, else the day after.
+                    Func<DateTime, DateTime, TimeSpan> gap = (start, end) => dtmPunch < start ? start - dtmPunch : dtmPunch > end ? dtmPunch - end : TimeSpan.Zero;
+                    TimeSpan tsOwn = gap(gdtmCurrentShiftStartTime, gdtmCurrentShiftEndTime), tsPrevious = gap(gdtmPreviousShiftStartTime, gdtmPreviousShiftEndTime);
+                    TimeSpan tsNext = gap(gdtmNextShiftStartTime, gdtmNextShiftEndTime);
+                    gstrClockDate = (tsPrevious < tsOwn && tsPrevious <= tsNext ? dtmDate.AddDays(-1) : tsNext < tsOwn ? dtmDate.AddDays(1) : dtmDate).ToShortDateString();
                     bool blShiftType = GetShiftType(GetShiftId(strEmpId, gstrClockDate, strTime));
                     if (CheckExactDuplicateRecordExists(strCardId, strDate, strTime).Rows.Count > 0
                         || CheckIgnoreDuplicate(blShiftType, strCardId, strDate, strTime, gstrClockDate, strType))

@@ -1,5 +1,5 @@
-// Stand-in for the Biostar API that GalneVan.GetSessionID and GetEmployeeDetailsFromBiostar call
-// (notes/http-endpoints.md part B). Configure APIURL = "<prefix>api/", e.g. http://127.0.0.1:8092/api/.
+// Stand-in for the Biostar API that GalneVan.GetSessionID and GetEmployeeDetailsFromBiostar call.
+// Configure APIURL = "<prefix>api/", e.g. http://127.0.0.1:8092/api/.
 //   POST {APIURL}login  body {"User":{"login_id":"..","password":".."}}: 200 with header bs-session-id
 //        when both match the data file, otherwise 401 (no header).
 //   GET  {APIURL}users  header bs-session-id from a login: 200 {"UserCollection":{"total":"<n>","rows":[users]},

@@ -1,6 +1,6 @@
 -- Stand-in for the site's SQL Server database procedures of the punch processing (cycle step 5):
 -- the raw punches to process, the device punch types, the clock details (in/out pair lines), the
--- processed data (daily attendance), permission and leave (notes/service-procs.md #1-#26).
+-- processed data (daily attendance), permission and leave.
 -- Dates and times arrive as US text: "6/4/2024", "9:10:00 AM", "6/4/2024 9:10:00 AM".
 -- Clock-details lines belong to a clock date (Clk_Date); Clk_EntryType is the insert's kind (I, O, IV, OV).
 ALTER TABLE TA_ClockDetails ADD COLUMN IF NOT EXISTS InDateTime DATETIME AS (TIMESTAMP(Clk_InDate, Clk_InTime)) VIRTUAL,
@@ -26,7 +26,7 @@ CREATE OR REPLACE PROCEDURE Proc_TA_GetRawDataForService()
            WHERE s.Employee_Code_Id = e.Employee_Code_Id AND s.Shift_Id > 0 AND s.ShiftDate <= r.Clk_Date + INTERVAL 1 DAY))
    ORDER BY r.Clk_Date, r.Clk_Time, r.Clk_Id$$
 
--- #1, #2: the punch type of a reader's clock type, and the remarks id of a clock type and punch type.
+-- The punch type of a reader's clock type, and the remarks id of a clock type and punch type.
 CREATE OR REPLACE PROCEDURE Proc_Ta_CheckingSpecificDeviceAndPunchTypeStatus(IN inClk_DeviceId VARCHAR(50), IN inClk_Type VARCHAR(20))
   SELECT t.PunchType FROM TA_DevicePunchType t WHERE t.DeviceId = inClk_DeviceId AND t.Clk_Type = inClk_Type$$
 
@@ -34,12 +34,12 @@ CREATE OR REPLACE PROCEDURE Proc_Ta_GettingPunchTypeRemarks(IN Clk_Type VARCHAR(
   SELECT t.PunchType_Remarks FROM TA_DevicePunchType t
    WHERE t.Clk_Type = Clk_Type AND t.PunchType = PunchType AND t.PunchType_Remarks <> '' LIMIT 1$$
 
--- #3: the same card, date and time already handled (read again through another reader or source).
+-- The same card, date and time already handled (read again through another reader or source).
 CREATE OR REPLACE PROCEDURE Proc_TA_CheckExactDuplicateRecordExists(IN Clk_CardId VARCHAR(50), IN Clk_Date VARCHAR(40), IN Clk_Time VARCHAR(20))
   SELECT r.Clk_Id FROM TA_RawData r WHERE r.Clk_CardId = Clk_CardId AND r.Clk_Flag <> 0
      AND TIMESTAMP(r.Clk_Date, r.Clk_Time) = Fn_TA_PunchDateTime(CONCAT(Clk_Date, ' ', Clk_Time))$$
 
--- #4: processed punches of the card less than PunchInterval minutes from this one, of the same
+-- Processed punches of the card less than PunchInterval minutes from this one, of the same
 -- clock type unless the shift is free scan.
 CREATE OR REPLACE PROCEDURE Proc_TA_CheckIgnoreDuplicatePunches(IN inShiftType TINYINT(1), IN inClk_CardId VARCHAR(50),
   IN inClk_Date VARCHAR(40), IN inClk_Time VARCHAR(20), IN strClockDate VARCHAR(40), IN inClk_Type VARCHAR(20),
@@ -49,13 +49,13 @@ CREATE OR REPLACE PROCEDURE Proc_TA_CheckIgnoreDuplicatePunches(IN inShiftType T
      AND ABS(TIMESTAMPDIFF(SECOND, TIMESTAMP(r.Clk_Date, r.Clk_Time), Fn_TA_PunchDateTime(CONCAT(inClk_Date, ' ', inClk_Time))))
          < 60 * gstrPunchInterval$$
 
--- #5: lines already holding this punch as their In ("I") or Out ("O").
+-- Lines already holding this punch as their In ("I") or Out ("O").
 CREATE OR REPLACE PROCEDURE Proc_TA_CheckingDataExistsOrNotUsingPunchType(IN PunchType VARCHAR(1), IN inClk_EmpId VARCHAR(50),
   IN inClk_Date VARCHAR(40), IN inClk_Time VARCHAR(20))
   SELECT COUNT(*) AS RecordCount FROM TA_ClockDetails c WHERE c.Clk_EmpId = inClk_EmpId
      AND IF(PunchType = 'I', c.InDateTime, c.OutDateTime) = Fn_TA_PunchDateTime(CONCAT(inClk_Date, ' ', inClk_Time))$$
 
--- #6: the pair from the equivalent reader whose In and Out enclose the punch: a later In (or an
+-- The pair from the equivalent reader whose In and Out enclose the punch: a later In (or an
 -- earlier Out) takes the place of the pair's own, which the caller stores on a line of its own.
 CREATE OR REPLACE PROCEDURE Proc_TA_GettingDataFromClockDetails(IN inClk_EmpId VARCHAR(50), IN strOutDeviceId VARCHAR(50),
   IN strInDateTime VARCHAR(60), IN Type VARCHAR(1))
@@ -66,7 +66,7 @@ CREATE OR REPLACE PROCEDURE Proc_TA_GettingDataFromClockDetails(IN inClk_EmpId V
      AND Fn_TA_PunchDateTime(strInDateTime) > c.InDateTime AND Fn_TA_PunchDateTime(strInDateTime) < c.OutDateTime
    ORDER BY c.InDateTime LIMIT 1$$
 
--- #7: puts the punch on a line as its In ("I", which also sets the clock date) or its Out ("O").
+-- Puts the punch on a line as its In ("I", which also sets the clock date) or its Out ("O").
 CREATE OR REPLACE PROCEDURE Proc_TA_UpdateInAndOutPunchDetails(IN inClk_DeviceId VARCHAR(50), IN inClk_Date VARCHAR(40),
   IN inClk_Time VARCHAR(20), IN inClk_Type VARCHAR(30), IN inClk_Remarks VARCHAR(500), IN inClk_User VARCHAR(100),
   IN gstrClockDate VARCHAR(40), IN inClk_Status VARCHAR(50), IN Clk_Id VARCHAR(20), IN Type VARCHAR(2),
@@ -85,7 +85,7 @@ BEGIN
    WHERE c.Clk_Id = Clk_Id;
 END$$
 
--- #8: a new line holding the punch as its In (I, IV) or Out (O, OV); no company id: the employee's.
+-- A new line holding the punch as its In (I, IV) or Out (O, OV); no company id: the employee's.
 CREATE OR REPLACE PROCEDURE Proc_TA_InsertInAndOutPunchDetails(IN gstrCompanyId VARCHAR(20), IN inClk_EmpId VARCHAR(50),
   IN inClk_DeviceId VARCHAR(50), IN inClk_Date VARCHAR(40), IN inClk_Time VARCHAR(20), IN inPunchType VARCHAR(30),
   IN gstrClockDate VARCHAR(40), IN inClk_Remarks VARCHAR(500), IN inClk_User VARCHAR(100), IN inClk_Status VARCHAR(50),
@@ -102,7 +102,7 @@ BEGIN
     inClk_Remarks, inClk_User, inClk_Status, NULLIF(PunchType_Remarks, ''), Type;
 END$$
 
--- #9: the line of the clock date, from the equivalent reader, that the punch completes: for an In
+-- The line of the clock date, from the equivalent reader, that the punch completes: for an In
 -- the nearest Out-only line after it, for an Out the nearest In-only line before it.
 CREATE OR REPLACE PROCEDURE Proc_TA_CheckingDataExistsAlready(IN inClk_EmpId VARCHAR(50), IN strOutDeviceId VARCHAR(50),
   IN strInDateTime VARCHAR(60), IN gstrClockDate VARCHAR(40), IN Type VARCHAR(1))
@@ -115,7 +115,7 @@ BEGIN
    ORDER BY ABS(TIMESTAMPDIFF(SECOND, p, COALESCE(c.InDateTime, c.OutDateTime))) LIMIT 1;
 END$$
 
--- #10: lone punches of the employee strictly between the two times that pair more closely: In-only
+-- Lone punches of the employee strictly between the two times that pair more closely: In-only
 -- lines for an In ("I"), Out-only lines for an Out ("O"). Always one row.
 CREATE OR REPLACE PROCEDURE Proc_TA_CheckingAnyNonMappedInDataExists(IN strInDateTime VARCHAR(60), IN strOutDateTime VARCHAR(60),
   IN inClk_EmpId VARCHAR(50), IN Type VARCHAR(1))
@@ -124,7 +124,7 @@ CREATE OR REPLACE PROCEDURE Proc_TA_CheckingAnyNonMappedInDataExists(IN strInDat
      AND IF(Type = 'I', c.InDateTime, c.OutDateTime) > Fn_TA_PunchDateTime(strInDateTime)
      AND IF(Type = 'I', c.InDateTime, c.OutDateTime) < Fn_TA_PunchDateTime(strOutDateTime)$$
 
--- #11: pairs the punch's lone line with the lone line of the other direction next to it on the clock
+-- Pairs the punch's lone line with the lone line of the other direction next to it on the clock
 -- date (whatever the readers) when no other punch of the employee lies between; the Out joins the In.
 CREATE OR REPLACE PROCEDURE Proc_Ta_MappingCorrespondingPunches(IN clk_empid VARCHAR(50), IN clk_InOrOutDeviceId VARCHAR(50),
   IN clk_InOrOutDate VARCHAR(40), IN clk_InOrOutTime VARCHAR(20), IN clk_InOrOutPunchType VARCHAR(20), IN clk_date VARCHAR(40))
@@ -147,14 +147,14 @@ BEGIN
   END IF;
 END$$
 
--- #12-#16, free scan (punches alternate In, Out by time whatever the reader):
--- #12 the line of the clock date whose In and Out enclose the punch;
+-- Free scan (punches alternate In, Out by time whatever the reader):
+-- the line of the clock date whose In and Out enclose the punch;
 CREATE OR REPLACE PROCEDURE Proc_TA_CheckingInAndOutTimeLiesBwAnyExistingData(IN inClk_EmpId VARCHAR(50), IN gstrClockDate VARCHAR(40),
   IN strDateTime VARCHAR(60))
   SELECT c.Clk_Id FROM TA_ClockDetails c WHERE c.Clk_EmpId = inClk_EmpId AND c.Clk_Date = DATE(Fn_TA_PunchDateTime(gstrClockDate))
      AND Fn_TA_PunchDateTime(strDateTime) > c.InDateTime AND Fn_TA_PunchDateTime(strDateTime) < c.OutDateTime LIMIT 1$$
 
--- #13 the lines either side of a punch falling between lines: the Out before it and the In after it;
+-- the lines either side of a punch falling between lines: the Out before it and the In after it;
 CREATE OR REPLACE PROCEDURE Proc_TA_CheckingInAndOutTimeLiesBwAnyExistingData1(IN inClk_EmpId VARCHAR(50), IN gstrClockDate VARCHAR(40),
   IN strDateTime VARCHAR(60))
 BEGIN
@@ -167,14 +167,14 @@ BEGIN
     WHERE c.Clk_EmpId = inClk_EmpId AND c.Clk_Date = d AND c.InDateTime > p ORDER BY c.InDateTime LIMIT 1);
 END$$
 
--- #14 the first In of the clock date;
+-- the first In of the clock date;
 CREATE OR REPLACE PROCEDURE Proc_TA_CheckingInAndOutTimeLiesBwAnyExistingData2(IN inClk_EmpId VARCHAR(50), IN gstrClockDate VARCHAR(40),
   IN strDateTime VARCHAR(60))
   SELECT c.Clk_Id, c.InDateTime FROM TA_ClockDetails c
    WHERE c.Clk_EmpId = inClk_EmpId AND c.Clk_Date = DATE(Fn_TA_PunchDateTime(gstrClockDate)) AND c.InDateTime IS NOT NULL
    ORDER BY c.InDateTime LIMIT 1$$
 
--- #15 the employee's first line after the punch ('F') and last line before it ('L');
+-- the employee's first line after the punch ('F') and last line before it ('L');
 CREATE OR REPLACE PROCEDURE Proc_TA_CheckingInAndOutTimeLiesBwAnyExistingData3(IN inClk_EmpId VARCHAR(50), IN strDateTime VARCHAR(60))
 BEGIN
   DECLARE p DATETIME DEFAULT Fn_TA_PunchDateTime(strDateTime);
@@ -186,18 +186,18 @@ BEGIN
     ORDER BY COALESCE(c.OutDateTime, c.InDateTime) DESC LIMIT 1);
 END$$
 
--- #16 the employee's lone punches at or after the given time.
+-- the employee's lone punches at or after the given time.
 CREATE OR REPLACE PROCEDURE Proc_Ta_CountTotInAndOutPunches(IN inClk_EmpId VARCHAR(50), IN strOutDateTime VARCHAR(60))
   SELECT COUNT(*) AS `Count` FROM TA_ClockDetails c
    WHERE c.Clk_EmpId = inClk_EmpId AND (c.InDateTime IS NULL OR c.OutDateTime IS NULL)
      AND COALESCE(c.InDateTime, c.OutDateTime) >= Fn_TA_PunchDateTime(strOutDateTime)$$
 
--- #17: one line.
+-- One line.
 CREATE OR REPLACE PROCEDURE Proc_TA_GetInAndOutPunchDetails(IN inClk_Id INT, IN Type VARCHAR(1))
   SELECT c.Clk_EmpId, c.Clk_InDeviceId, c.Clk_InDate, c.Clk_InTime, c.Clk_OutDeviceId, c.Clk_OutDate, c.Clk_OutTime, c.Clk_Date
     FROM TA_ClockDetails c WHERE c.Clk_Id = inClk_Id$$
 
--- #18: the line of the clock date a punch fills: "U" the nearest Out-only line after it (as its In),
+-- The line of the clock date a punch fills: "U" the nearest Out-only line after it (as its In),
 -- "T" the nearest open line before it (as its Out), "R" the next line after it (a moved Out becomes its In).
 CREATE OR REPLACE PROCEDURE Proc_Ta_GetClockID_FirstData(IN inClk_EmpId VARCHAR(50), IN strInDateTime VARCHAR(60),
   IN gstrClockDate VARCHAR(40), IN Type VARCHAR(1))
@@ -210,11 +210,11 @@ BEGIN
    ORDER BY ABS(TIMESTAMPDIFF(SECOND, p, COALESCE(c.InDateTime, c.OutDateTime))) LIMIT 1;
 END$$
 
--- #19: any line of the employee.
+-- Any line of the employee.
 CREATE OR REPLACE PROCEDURE Proc_TA_CheckingEmployeeAvailedInClockDetails(IN inClk_EmpId VARCHAR(50))
   SELECT c.Clk_Id FROM TA_ClockDetails c WHERE c.Clk_EmpId = inClk_EmpId LIMIT 1$$
 
--- #20, #21: the first In and the last Out of the employee's lines of a clock date.
+-- The first In and the last Out of the employee's lines of a clock date.
 CREATE OR REPLACE PROCEDURE Proc_Ta_GetFirstInDetailsForService(IN inSwipeCardNo VARCHAR(50), IN inDate VARCHAR(40))
   SELECT MIN(c.InDateTime) AS FirstIn FROM TA_ClockDetails c
    WHERE c.Clk_EmpId = inSwipeCardNo AND c.Clk_Date = DATE(Fn_TA_PunchDateTime(inDate))$$
@@ -223,13 +223,13 @@ CREATE OR REPLACE PROCEDURE Proc_Ta_GetLastOutForService(IN Employeecode VARCHAR
   SELECT MAX(c.OutDateTime) AS LastOut FROM TA_ClockDetails c
    WHERE c.Clk_EmpId = Employeecode AND c.Clk_Date = DATE(Fn_TA_PunchDateTime(Date))$$
 
--- #22: the employee's processed day.
+-- The employee's processed day.
 CREATE OR REPLACE PROCEDURE Proc_TA_CheckingDataAlreadyExistsInProcessedData(IN Clk_EmpId VARCHAR(50), IN ClockDate VARCHAR(40),
   IN Datafrom VARCHAR(1))
   SELECT p.Employee_Code_Id, p.Date, p.InTime, p.OutTime, p.InNotation, p.OutNotation FROM TA_ProcessedData p
    WHERE p.Employee_Code_Id = Clk_EmpId AND p.Date = DATE(Fn_TA_PunchDateTime(ClockDate))$$
 
--- #23: stores the day's first in (I, UI) or last out (IO, O, UO; @Intime, @InNotation and @LateIn*
+-- Stores the day's first in (I, UI) or last out (IO, O, UO; @Intime, @InNotation and @LateIn*
 -- then carry the out time, notation and early out); "U" only adds the address.
 CREATE OR REPLACE PROCEDURE Proc_TA_InsertAndUpdateProcessedData(IN Employee_Code_Id VARCHAR(50), IN Date VARCHAR(40), IN Shift_Id INT,
   IN Intime VARCHAR(20), IN Attendance VARCHAR(20), IN InNotation VARCHAR(50), IN LateIn VARCHAR(10), IN LateInMins DOUBLE,
@@ -249,7 +249,7 @@ BEGIN
    WHERE p.Employee_Code_Id = Employee_Code_Id AND p.Date = d;
 END$$
 
--- #24-#26: the approved permission of the day, whether it covers the shift boundary given (the
+-- The approved permission of the day, whether it covers the shift boundary given (the
 -- start for an In, the end for an Out), and the approved leave covering the day.
 CREATE OR REPLACE PROCEDURE Proc_Ta_GettingPermissionDetailsForService(IN inEmployee_Code_Id VARCHAR(50), IN dtmDate DATETIME)
   SELECT p.Permission_FromTime, p.Permission_ToTime FROM TA_Permission p

@@ -1,4 +1,4 @@
--- Stand-in for the site's SQL Server database procedures of Zoho leave (issue 7): the collector's
+-- Stand-in for the site's SQL Server database procedures of Zoho leave: the collector's
 -- leave staging (saveLeaveRequest, SaveLeaveBalances) and every procedure ZohoLeavePoster calls,
 -- working on leave types, the ZOHO leave policy, leave balances and TA_LeaveApplication.
 

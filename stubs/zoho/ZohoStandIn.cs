@@ -1,6 +1,6 @@
 // Stand-in for Zoho Accounts (OAuth token) and the Zoho People API, for the PelreRia service's
 // Zoho classes (src/RenvelioCollectRawConsole). One HttpListener serves exactly the calls that code
-// makes (shared/notes/http-endpoints.md part A), built from a JSON data file that is read again on
+// makes, built from a JSON data file that is read again on
 // every request, plus the clock pushes it has accepted (kept in memory).
 //
 // Settings for a stand-in on http://127.0.0.1:PORT/ (any non-empty Zoho_ClientId, Zoho_ClientSecret,

@@ -14,7 +14,7 @@ namespace PelreRia.Tests
         [Fact]
         public void OneCycleTurnsRawPunchesIntoClockDetailsAndAttendance()
         {
-            // PU1 works 9 AM-6 PM, PU2 10 PM-6 AM; punches within 5 minutes of the same type are duplicates; card 999
+            // PU1 works 9 AM-6 PM, PU2 10 PM-6 AM (and leaves after its end); punches within 5 minutes of the same type are duplicates; card 999
             // has no employee, so its punch waits. No device database or Zoho step adds punches.
             Db.Sql("DELETE FROM TA_RawData; DELETE FROM TA_ClockDetails; DELETE FROM TA_ProcessedData; DELETE FROM TA_Shift;"
                 + "DELETE FROM TA_RDBMSDetails; DELETE FROM TA_Tbl_ZohoConfiguration WHERE ConfigKey LIKE 'Zoho%Enabled';"
@@ -29,16 +29,16 @@ namespace PelreRia.Tests
                 + "INSERT INTO TA_DevicePunchType (DeviceId, Clk_Type, PunchType) VALUES ('R1', '0', 'In'), ('R2', '1', 'Out'), ('R1', '9', 'Canteen');"
                 + "INSERT INTO TA_RawData (Clk_CardId, Clk_DeviceId, Clk_Date, Clk_Time, Clk_Type) VALUES"
                 + " ('101', 'R1', '2024-06-04', '09:10', '0'), ('101', 'R1', '2024-06-04', '09:12', '0'), ('101', 'R1', '2024-06-04', '13:00', '9'),"
-                + " ('101', 'R2', '2024-06-04', '17:30', '1'), ('102', 'R1', '2024-06-04', '21:55', '0'), ('102', 'R2', '2024-06-05', '05:55', '1'),"
+                + " ('101', 'R2', '2024-06-04', '17:30', '1'), ('102', 'R1', '2024-06-04', '21:55', '0'), ('102', 'R2', '2024-06-05', '06:07', '1'),"
                 + " ('999', 'R1', '2024-06-04', '09:00', '0')");
 
             new GalneVan().RunCollectionCycle();
 
-            Assert.Equal("101 09:10:00 1 | 101 09:12:00 2 | 101 13:00:00 4 | 101 17:30:00 1 | 102 21:55:00 1 | 102 05:55:00 1 | 999 09:00:00 0",
+            Assert.Equal("101 09:10:00 1 | 101 09:12:00 2 | 101 13:00:00 4 | 101 17:30:00 1 | 102 21:55:00 1 | 102 06:07:00 1 | 999 09:00:00 0",
                 Rows("SELECT CONCAT_WS(' ', Clk_CardId, Clk_Time, Clk_Flag) FROM TA_RawData ORDER BY Clk_Id"));
-            Assert.Equal("PU1 2024-06-04 R1 2024-06-04 09:10:00 R2 2024-06-04 17:30:00 | PU2 2024-06-04 R1 2024-06-04 21:55:00 R2 2024-06-05 05:55:00",
+            Assert.Equal("PU1 2024-06-04 R1 2024-06-04 09:10:00 R2 2024-06-04 17:30:00 | PU2 2024-06-04 R1 2024-06-04 21:55:00 R2 2024-06-05 06:07:00",
                 Rows("SELECT CONCAT_WS(' ', Clk_EmpId, Clk_Date, Clk_InDeviceId, InDateTime, Clk_OutDeviceId, OutDateTime) FROM TA_ClockDetails ORDER BY Clk_EmpId"));
-            Assert.Equal("PU1 2024-06-04 1 Present 9:10 AM 00:10 10 5:30 PM 00:30 30 | PU2 2024-06-04 2 Present 9:55 PM 00:00 0 5:55 AM 00:05 5",
+            Assert.Equal("PU1 2024-06-04 1 Present 9:10 AM 00:10 10 5:30 PM 00:30 30 | PU2 2024-06-04 2 Present 9:55 PM 00:00 0 6:07 AM 00:00 0",
                 Rows("SELECT CONCAT_WS(' ', Employee_Code_Id, Date, Shift_Id, Attendance, InTime, LateIn, LateInMins, OutTime, EarlyOut, EarlyOutMins)"
                     + " FROM TA_ProcessedData ORDER BY Employee_Code_Id"));
         }

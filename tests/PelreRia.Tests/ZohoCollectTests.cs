@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PelreRia.Tests
 {
-    // Issue 6 (Zoho punches collected into raw punches) and issue 10 (employee master from Zoho).
+    // Zoho punches collected into raw punches, and the employee master from Zoho.
     public class ZohoCollectTests
     {
         private const string Clean = "DELETE FROM TA_Tbl_ZohoConfiguration WHERE ConfigKey LIKE 'Zoho%';"
