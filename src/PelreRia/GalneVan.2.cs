@@ -169,9 +169,9 @@ namespace PelreRia
             }
             catch (Exception ex)
             {
-                // Logged and swallowed, so a failed in replacement does not stop the caller.
-                // ReplaceOutDetails rethrows instead.
+                // Logged and rethrown, as in ReplaceOutDetails, so the caller sees the failure.
                 WriteErrorToEventLog("CollectRawData", "ReplaceInDetails ; SwipeCardNo : " + inClk_EmpId + "; DeviceID : " + inClk_DeviceId + "; Date : " + inClk_Date + "; Time : " + inClk_Time + "; Type : " + inClk_Type + "; Error : " + ex.ToString());
+                throw ex;
             }
         }
 
@@ -193,13 +193,13 @@ namespace PelreRia
                 SqlParameter parType = new SqlParameter("@Type", Type);
 
                 SqlParameter[] paroNonMappedData = { parEmpNo, parOutDeviceId, parInDateTime, parType };
-                // On failure this returns an empty table. The Replace methods read that as nothing
-                // to replace and hand the punch to the InsertUpdate path.
+                // A failure is logged and rethrown, so it is not read as nothing to replace.
                 dtDetails = objDatafunction.GettingDatasetUsingParameter(paroNonMappedData, "Proc_TA_GettingDataFromClockDetails");
             }
             catch (Exception ex)
             {
                 WriteErrorToEventLog("CollectRawData", "GettingNonMappedData ; SwipeCardNo : " + inClk_EmpId + "; DeviceID : " + strInDeviceId + "; InDateTime : " + strOutDateTime + ";Error : " + ex.ToString());
+                throw ex;
             }
             return dtDetails;
         }
@@ -247,8 +247,8 @@ namespace PelreRia
                                                 parPunchTypeRemarksId
                                                 };
 
-                // Errors are logged and swallowed. ReplaceInDetails and ReplaceOutDetails still go
-                // on to insert the earlier punch after a failed update.
+                // Errors are logged and rethrown, so ReplaceInDetails and ReplaceOutDetails do not
+                // go on to insert the earlier punch after a failed update.
                 objDatafunction.ExecuteQueryUsingParameter(parAllInAndOut, "Proc_TA_UpdateInAndOutPunchDetails");
             }
             catch (Exception ex)
@@ -265,7 +265,7 @@ namespace PelreRia
                                                             "; Time : " + inClk_Time +
                                                             "; PunchType : " + inPunchType +
                                                             "; Error : " + ex.ToString());
-
+                throw ex;
             }
         }
 
@@ -314,6 +314,7 @@ namespace PelreRia
             catch (Exception ex)
             {
                 WriteErrorToEventLog("CollectRawData", "InsertInAndOutDetails(SwipeCardNo: " + inClk_EmpId + ";DeviceID: " + inClk_DeviceId + ";Date: " + inClk_Date + ";Time: " + inClk_Time + ";PunchType: " + inPunchType + "); Error : " + ex.ToString());
+                throw ex;
             }
         }
         /// <summary>
@@ -390,6 +391,7 @@ namespace PelreRia
             catch (Exception ex)
             {
                 WriteErrorToEventLog("CollectRawData", "InsertUpdateInDetails ; SwipeCardNo : " + inClk_EmpId + " ; DeviceID : " + inClk_DeviceId + "; Date : " + inClk_Date + "; Time : " + inClk_Time + "; Type : " + inType + "; OutDeviceId : " + inOutDeviceId + "; Error : " + ex.ToString());
+                throw ex;
             }
 
         }
@@ -412,13 +414,14 @@ namespace PelreRia
                 SqlParameter parType = new SqlParameter("@Type", (object)Type);
 
                 SqlParameter[] paroAlreadyExists = { parEmpNo, parOutDeviceId, parInDateTime, parClockDate, parType };
-                // On failure this logs and returns an empty table. InsertUpdateInDetails and
-                // InsertUpdateOutDetails read that as "no row" and insert a new line.
+                // A failure is logged and rethrown, so InsertUpdateInDetails and
+                // InsertUpdateOutDetails do not read it as "no row" and insert a new line.
                 dtAlreadyExists = objDatafunction.GettingDatasetUsingParameter(paroAlreadyExists, "Proc_TA_CheckingDataExistsAlready");
             }
             catch (Exception ex)
             {
                 WriteErrorToEventLog("CollectRawData", "CheckingDataAlreadyExists(Type:" + Type + ";SwipeCardNo:" + inClk_EmpId + ";DeviceID: " + strInDeviceId + ";Date: " + gstrClockDate + ";Time: " + strOutDateTime + ");Error : " + ex.ToString());
+                throw ex;
             }
             return dtAlreadyExists;
         }
@@ -443,7 +446,7 @@ namespace PelreRia
             catch (Exception ex)
             {
                 WriteErrorToEventLog("CollectRawData", "CheckingAnyNonMappedDataExists(Type: " + Type + ";SwipeCardNo: " + inClk_EmpId + ";InDateTime: " + strInDateTime + ";OutDateTime: " + strOutDateTime + ");Error : " + ex.ToString());
-                // Rethrown, unlike the other lookups, so callers abort instead of reading a failed
+                // Rethrown, so callers abort instead of reading a failed
                 // count as zero. The logged ex.ToString() keeps the original trace.
                 throw ex;
             }
@@ -568,9 +571,8 @@ namespace PelreRia
                 }
                 InsertInAndOutDetails(inClk_EmpId, inClk_DeviceId, inClk_Date, inClk_Time, inType, inClk_Remarks,
                                         inClk_User, inClk_Status, "O", strpunchtyperemarks);
-                // InsertInAndOutDetails logs and swallows its own errors, so this reset always
-                // runs, whether or not the insert worked. The company id, both remarks ids and the
-                // record flag therefore never carry over to the next punch.
+                // The company id, both remarks ids and the record flag are reset here, and before
+                // each punch after a failed insert, so they never carry over to the next punch.
                 gstrCompanyId = string.Empty;
                 strPunchTypeRemarksId = string.Empty;
                 strOldPunchTypeRemarksId = string.Empty;
@@ -579,6 +581,7 @@ namespace PelreRia
             catch (Exception ex)
             {
                 WriteErrorToEventLog("CollectRawData", "InsertOutDetails(PunchType_Remarks: " + strpunchtyperemarks + ";Clk_Status: " + inClk_Status + ";Clk_User: " + inClk_User + ";Clk_Remarks: " + inClk_Remarks + ";SwipeCardNo: " + inClk_EmpId + ";DeviceID: " + inClk_DeviceId + ";Date: " + inClk_Date + ";Time: " + inClk_Time + ";Type: " + inType + ";)Error : " + ex.ToString());
+                throw ex;
             }
         }
 
@@ -608,7 +611,7 @@ namespace PelreRia
                 if (strInDeviceId != string.Empty)
                 {
                     // The punch date and gstrClockDate are both normalised through CI. An empty or
-                    // unparsable gstrClockDate throws here, and the punch is only logged.
+                    // unparsable gstrClockDate throws here, and the failure is logged and passed on.
                     strTime = DateTime.Parse(inClk_Date, CI).ToShortDateString() + " " + inClk_Time;
                     dtDataFromOutLine = CheckingDataAlreadyExists(inClk_EmpId,strInDeviceId, strTime,DateTime.Parse(gstrClockDate, CI).ToShortDateString(),"O");
                     // This mirrors the in side. With no row, insert. With a row holding in date
@@ -655,6 +658,7 @@ namespace PelreRia
             catch (Exception ex)
             {
                 WriteErrorToEventLog("CollectRawData", "InsertUpdateOutDetails(SwipeCardNo: " + inClk_EmpId + ";DeviceID: " + inClk_DeviceId + ";Date: " + inClk_Date + ";Time: " + inClk_Time + ";Type: " + inType + ";InDeviceId: " + inInDeviceId + ");Error : " + ex.ToString());
+                throw ex;
             }
         }
         #endregion
@@ -743,9 +747,8 @@ namespace PelreRia
             {
                 WriteErrorToEventLog("CollectRawData", "UpdateClockDate(SwipeCardNo: " + inClk_EmpId + ";DeviceID: " + inClk_DeviceId + ";Date: " + inClk_Date + ";Time: " + inClk_Time + ";Type: " + inClk_Type + ");Error : " + ex.ToString());
 
-                // Rethrown after logging, so the caller sees the failure. ReplaceOutDetails and
-                // CheckingAnyNonMappedDataExists also rethrow. ReplaceInDetails and the
-                // InsertUpdate methods do not.
+                // Rethrown after logging, so the caller sees the failure, as in the replace and
+                // insert methods.
                 throw ex;
             }
         }

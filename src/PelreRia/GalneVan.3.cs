@@ -231,8 +231,8 @@ namespace PelreRia
                                     // shiftTime stays default(DateTime), which is midnight,
                                     // "12:00:00 AM", when the shift row has no start time. In that
                                     // case the overnight check below never fires.
-                                    string strOutFromDatetime = shiftTime.ToString("hh:mm:ss tt");
-                                    string strOutToDatetime = shift_intime.ToString("hh:mm:ss tt");
+                                    string strOutFromDatetime = shiftTime.ToString("hh:mm:ss tt", CI);
+                                    string strOutToDatetime = shift_intime.ToString("hh:mm:ss tt", CI);
 
                                     // Both times are formatted as "hh:mm:ss tt", so characters
                                     // 9-10 hold the AM/PM marker. For example, "09:30:00 PM" gives

@@ -35,14 +35,14 @@ namespace PelreRia
                     //Calling Stored Procedure CheckingInAndOutTimeLiesBwAnyExistingData to check whether Punch Lies between In and Out Shifts
                     sqlPara = new SqlParameter[3] { new SqlParameter("@inClk_EmpId", inClk_EmpId), new SqlParameter("@gstrClockDate", gstrClockDate), new SqlParameter("@strDateTime", strInDateTime) };
                     // All three lookups reuse the same parameter array and are tried in this
-                    // order. If one throws, it and the lookups after it leave their tables empty,
-                    // and the checks below fall through to the later branches or to returning 0.
+                    // order. A failed lookup reaches the caller, so the punch is tried again.
                     dt = objDatafunction.GettingDatasetUsingParameter(sqlPara, "Proc_TA_CheckingInAndOutTimeLiesBwAnyExistingData");
                     dtTemp = objDatafunction.GettingDatasetUsingParameter(sqlPara, "Proc_TA_CheckingInAndOutTimeLiesBwAnyExistingData1");
                     dtInPunch = objDatafunction.GettingDatasetUsingParameter(sqlPara, "Proc_TA_CheckingInAndOutTimeLiesBwAnyExistingData2");
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    throw ex;
                 }
 
                 // The checks run in a fixed order: a matching record first, then an exactly
@@ -100,8 +100,7 @@ namespace PelreRia
                     }
                     // UpdateInOutDetails returns 0 only for this caller name, and only when it
                     // found no record to fill and would otherwise add a free scan. In that case
-                    // the bracketing In is replaced instead. It also returns 1 after it catches an
-                    // exception, so no replace happens then.
+                    // the bracketing In is replaced instead.
                     if (UpdateInOutDetails(inClk_EmpId, inClk_DeviceId, inClk_Date, inClk_Time, inClk_Remarks, inClk_User, inClk_Status, "MoveInOutDetails") == 0)
                     {
                         //Execute Replace Punches 
@@ -457,11 +456,12 @@ namespace PelreRia
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // A failed lookup, update or insert reaches the caller, so the punch is tried again.
+                throw ex;
             }
-            // Every other path returns 1, including after an exception has been caught above. A
-            // caller cannot tell success from failure by this value.
+            // Every other path returns 1.
             return 1;
         }
 

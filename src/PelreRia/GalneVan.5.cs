@@ -238,8 +238,8 @@ namespace PelreRia
 
 
         /// <summary>
-        /// Syncs only while SessionID is empty. After the first attempt SessionID holds either a
-        /// session id or "error", and both are non-empty, so later calls do nothing.
+        /// Syncs only while SessionID is empty. A failed login leaves it empty, so the next call
+        /// tries again; after a login it holds the session id, and later calls do nothing.
         /// </summary>
         private void getSessionValueGlobally()
         {
@@ -265,14 +265,14 @@ namespace PelreRia
 
         /// <summary>
         /// Logs in and returns the "bs-session-id" response header. On any exception it logs the
-        /// error and returns "error", and the caller stores that value as SessionID.
+        /// error and returns an empty string, and the caller stores that value as SessionID.
         /// </summary>
         public string GetSessionID(string Username, string Password, string APIURL)
         {
             try
             {
                 string contentType = "application/json";
-                string dataValue = "{ \"User\": { \"login_id\": \"" + Username + "\", \"password\": \"" + Password + "\" }}";
+                string dataValue = JsonConvert.SerializeObject(new { User = new { login_id = Username, password = Password } });
 
                 ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
                 ServicePointManager.Expect100Continue = true;
@@ -296,6 +296,7 @@ namespace PelreRia
                 System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse();
                 var statusCode = response.StatusCode;
                 string sessionID = response.GetResponseHeader("bs-session-id");
+                response.Close();
                 request.Abort();
 
                 return sessionID;
@@ -305,7 +306,7 @@ namespace PelreRia
             {
                 WriteErrorToEventLog("4.0SyncAttendanceService", "GetSessionID(); Error:" + ex.ToString());
             }
-            return "error";
+            return string.Empty;
         }
 
         public DataTable GetBiostar_APIDetails()
@@ -327,6 +328,7 @@ namespace PelreRia
             catch (Exception ex)
             {
                 WriteErrorToEventLog("4.0SyncAttendanceService", "GetBiostar_APIDetails; Error : " + ex.ToString());
+                throw ex;
             }
             return dataset.Tables[0];
         }
@@ -343,6 +345,7 @@ namespace PelreRia
             {
                 EmployeeErrorLogs("Proc_TA_AllActiveEmployees", datasetobject.ToString());
                 WriteErrorToEventLog("4.0SyncAttendanceService", "Error message: " + datasetobject.ToString());
+                throw datasetobject;
             }
             return dataset.Tables[0];
         }
@@ -377,7 +380,8 @@ namespace PelreRia
                 request.KeepAlive = false;
 
                 // The session travels in the "bs-session-id" header taken from the login response.
-                string str = new StreamReader(((System.Net.HttpWebResponse)request.GetResponse()).GetResponseStream()).ReadToEnd();
+                string str;
+                using (StreamReader reader = new StreamReader(((System.Net.HttpWebResponse)request.GetResponse()).GetResponseStream())) str = reader.ReadToEnd();
                 request.Abort();
 
                 // Json.NET builds XML only from an object with a single root property, so the raw
@@ -596,6 +600,7 @@ namespace PelreRia
             catch (Exception ex)
             {
                 WriteErrorToEventLog("4.0SyncAttendanceService", "Error message: " + ex.ToString());
+                throw ex;
             }
             return dataset.Tables[0];
         }

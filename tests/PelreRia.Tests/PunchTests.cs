@@ -42,5 +42,35 @@ namespace PelreRia.Tests
                 Rows("SELECT CONCAT_WS(' ', Employee_Code_Id, Date, Shift_Id, Attendance, InTime, LateIn, LateInMins, OutTime, EarlyOut, EarlyOutMins)"
                     + " FROM TA_ProcessedData ORDER BY Employee_Code_Id"));
         }
+
+        [Fact]
+        public void PunchesTheDatabaseRejectsWaitForTheNextCycle()
+        {
+            // PU1 works a 9 AM-6 PM shift, FS1 a free-scan one; the clock details refuse every line in the first cycle.
+            Db.Sql("DELETE FROM TA_RawData; DELETE FROM TA_ClockDetails; DELETE FROM TA_ProcessedData; DELETE FROM TA_Shift; DELETE FROM TA_ShiftSettings;"
+                + "DELETE FROM TA_RDBMSDetails; DELETE FROM TA_Tbl_ZohoConfiguration WHERE ConfigKey LIKE 'Zoho%Enabled'; DELETE FROM TA_EmployeeShift;"
+                + "DELETE FROM TA_Device; DELETE FROM TA_DevicePunchType; DELETE FROM TA_Employee WHERE Employee_Code_Id IN ('PU1', 'FS1');"
+                + "INSERT INTO TA_Shift (Shift_Id, Shift_StartTime, Shift_EndTime, ShiftType) VALUES (1, '9:00 AM', '6:00 PM', 0), (3, '9:00 AM', '6:00 PM', 1);"
+                + "INSERT INTO TA_ShiftSettings (CompanyId, IgnoreDuplicatePunch, PunchInterval) VALUES (-1, 1, '5');"
+                + "INSERT INTO TA_Employee (Employee_Code_Id, SwipeCardNo, Shift_Id) VALUES ('PU1', '101', 1), ('FS1', '301', 3);"
+                + "INSERT INTO TA_Device (DeviceId, Direction, EquivalentDeviceId) VALUES ('R1', 'I', 'R2'), ('R2', 'O', 'R1');"
+                + "INSERT INTO TA_DevicePunchType (DeviceId, Clk_Type, PunchType) VALUES ('R1', '0', 'In'), ('R2', '1', 'Out');"
+                + "INSERT INTO TA_RawData (Clk_CardId, Clk_DeviceId, Clk_Date, Clk_Time, Clk_Type) VALUES ('101', 'R1', '2024-06-04', '09:10', '0'), ('301', 'R1', '2024-06-04', '09:20', '0');"
+                + "CREATE TRIGGER TA_RefuseClockDetails BEFORE INSERT ON TA_ClockDetails FOR EACH ROW SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'refused'");
+            try
+            {
+                new GalneVan().RunCollectionCycle();
+                Assert.Equal("101 0 | 301 0", Rows("SELECT CONCAT_WS(' ', Clk_CardId, Clk_Flag) FROM TA_RawData ORDER BY Clk_Id"));
+            }
+            finally
+            {
+                Db.Sql("DROP TRIGGER TA_RefuseClockDetails");
+            }
+
+            new GalneVan().RunCollectionCycle();
+
+            Assert.Equal("101 1 | 301 1", Rows("SELECT CONCAT_WS(' ', Clk_CardId, Clk_Flag) FROM TA_RawData ORDER BY Clk_Id"));
+            Assert.Equal("FS1 2024-06-04 09:20:00 | PU1 2024-06-04 09:10:00", Rows("SELECT CONCAT_WS(' ', Clk_EmpId, InDateTime) FROM TA_ClockDetails ORDER BY Clk_EmpId"));
+        }
     }
 }
