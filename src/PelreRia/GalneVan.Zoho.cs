@@ -36,7 +36,7 @@ namespace PelreRia
                 },
                 wfh =>
                 {
-                    // EmployeeId is a Zoho id or, for On-Duty records, a code: stored as the code when it maps.
+                    // EmployeeId is the Zoho id: stored as the code when it maps.
                     wfh.EmployeeId = zohoMapper.Resolve(wfh.EmployeeId, null) ?? wfh.EmployeeId;
                     Execute("Proc_TA_SaveZohoWfhRequest", wfh.ToSqlParameters());
                 },

@@ -1540,7 +1540,7 @@ namespace RenvelioCollectRawConsole
             _onDutyWfh.Add(new ZohoWfhRequest
             {
                 RecordId = recordId,
-                EmployeeId = employeeCodeId,
+                EmployeeId = zohoEmployeeId,
                 FromDate = day,
                 ToDate = day,
                 Reason = "On Duty - " + _wfhOnDutyValue,

@@ -53,7 +53,7 @@ namespace RenvelioCollectRawConsole
         public static string SourceOf(string key)
         {
             if (FromDatabase(key) != null) return "screen (database)";
-            if (!string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings[key])) return "App.config";
+            if (Get(key) != null) return "App.config";
             return "default";
         }
 

@@ -444,9 +444,9 @@ namespace RenvelioCollectRawConsole
         /// </summary>
         private void Approve(DataRow row, long applicationId)
         {
-            // The sanction is written first. If a later balance update throws, the caller logs the
-            // error and the row is not marked, so it comes back next cycle.
-            _procedure("Proc_TA_UpdateLeaveApplicationSanction", new object[] { applicationId, "Approved", _userId, "Approved in Zoho", _userId });
+            // The balance is updated before the sanction is written. If the balance update throws,
+            // the caller logs the error, the row is not marked and the application keeps its status, so
+            // it comes back next cycle and is approved then.
             int employeeAutoId = Convert.ToInt32(row["EmployeeAutoId"], Invariant);
             // A row without YearSettings_Id skips the balance update but still resets the
             // processed-data flag.
@@ -457,6 +457,7 @@ namespace RenvelioCollectRawConsole
                     Convert.ToDouble(row["NumberOfDays"], Invariant), Convert.ToInt32(row["LeaveTypeId"], Invariant), employeeAutoId, "A", _userId, Convert.ToInt32(row["YearSettings_Id"], Invariant)
                 });
             }
+            _procedure("Proc_TA_UpdateLeaveApplicationSanction", new object[] { applicationId, "Approved", _userId, "Approved in Zoho", _userId });
             _procedure("Proc_TA_UpdateProcessedDataFlag", new object[] { employeeAutoId, Convert.ToDateTime(row["Leave_FromDate"], Invariant).Date, Convert.ToDateTime(row["Leave_ToDate"], Invariant).Date, 0 });
         }
 

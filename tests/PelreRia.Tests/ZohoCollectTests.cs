@@ -16,7 +16,7 @@ namespace PelreRia.Tests
             + "DELETE FROM TA_ClockDetails WHERE Clk_EmpId IN ('77001', '77002', '77003');"
             + "DELETE FROM TA_ProcessedData WHERE Employee_Code_Id IN ('77001', '77002', '77003');"
             + "DELETE FROM TA_ImportMasterData WHERE Employee_Code = '77003';"
-            + "DELETE FROM TA_Employee WHERE Employee_Code_Id IN ('77001', '77002', '77003');";
+            + "DELETE FROM TA_Employee WHERE Employee_Code_Id IN ('77001', '77002', '77003', 'EM1177002');";
 
         // Runs one cycle with Zoho on and the stand-in serving the data, with more settings as key/value pairs.
         private static void RunCycle(string data, params string[] settings)
@@ -54,6 +54,25 @@ namespace PelreRia.Tests
                 Assert.Equal("77001", Db.Sql("SELECT EmployeeId FROM TA_Tbl_ZohoWfhRequest WHERE ZohoRecordId = 'W-1' AND ApprovalStatus = 'Approved'").Rows[0][0]);
                 // The unmapped employee holds the checkpoint back to this cycle's start, but it is written.
                 Assert.Equal(1, Db.Sql("SELECT ConfigValue FROM TA_Tbl_ZohoConfiguration WHERE ConfigKey = 'Zoho_LastSync' AND ConfigValue <> ''").Rows.Count);
+            }
+            finally
+            {
+                Db.Sql(Clean);
+            }
+        }
+
+        [Fact]
+        public void OnDutyWfhDayIsSavedForTheEmployeeOfItsZohoId()
+        {
+            // EM1177002's code reads like a Zoho id whose employee number is 77002, another employee's code.
+            Db.Sql(Clean + "INSERT INTO TA_Employee (Employee_Code_Id, SwipeCardNo, Emp_FirstName, Emp_LastName, ZohoEmployeeId) VALUES"
+                + "('EM1177002', 'EM1177002', 'Emma', 'Example', 'Z-EM'), ('77002', '77002', 'Bob', 'Example', NULL)");
+            try
+            {
+                RunCycle(@"{""punches"": [{""emp"": ""Z-EM"", ""in"": ""now-40"", ""out"": ""now-10"", ""status"": ""WFH""}]}",
+                    "Zoho_ApiMode", "Entries", "Zoho_WFHSource", "OnDuty");
+
+                Assert.Equal("EM1177002", Db.Sql("SELECT EmployeeId FROM TA_Tbl_ZohoWfhRequest WHERE ZohoRecordId LIKE 'OD-Z-EM-%'").Rows[0][0]);
             }
             finally
             {

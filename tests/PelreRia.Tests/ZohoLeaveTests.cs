@@ -7,7 +7,7 @@ namespace PelreRia.Tests
     public class ZohoLeaveTests
     {
         [Fact]
-        public void ZohoLeaveIsPostedAndFollowsItsCancellation()
+        public void ZohoLeaveIsPostedAndFollowsItsCancellationAndApproval()
         {
             string dataFile = Path.GetTempFileName();
             Db.Sql("DELETE FROM TA_Tbl_ZohoLeaveRequest; DELETE FROM TA_Tbl_ZohoLeaveBalance;"
@@ -26,14 +26,30 @@ namespace PelreRia.Tests
                 File.WriteAllText(dataFile, Data("Cancelled", 0, 12));
                 new GalneVan().RunCollectionCycle();
                 Assert.Equal("Cancelled Pending 12.00", State());
+
+                // Zoho approves L-2 while the database refuses to change the days taken, then takes them again.
+                File.WriteAllText(dataFile, Data("Cancelled", 1, 11, "Approved"));
+                Db.Sql("CREATE TRIGGER TA_RefuseAvailed BEFORE UPDATE ON TA_EmployeeLeaveBalance FOR EACH ROW"
+                    + " IF NEW.Availed <> OLD.Availed THEN SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'refused'; END IF");
+                try
+                {
+                    new GalneVan().RunCollectionCycle();
+                    Assert.Equal("Cancelled Pending 12.00", State());
+                }
+                finally
+                {
+                    Db.Sql("DROP TRIGGER TA_RefuseAvailed");
+                }
+                new GalneVan().RunCollectionCycle();
+                Assert.Equal("Cancelled Approved 11.00", State());
             }
             File.Delete(dataFile);
         }
 
-        private static string Data(string status, int booked, int balance)
+        private static string Data(string status, int booked, int balance, string status2 = "Pending")
         {
             return "{\"leaves\": [{\"id\": \"L-1\", \"emp\": \"EMP0412345\", \"type\": \"Casual Leave\", \"typeId\": \"LT-1\", \"from\": \"today+2\", \"status\": \"" + status + "\"},"
-                + " {\"id\": \"L-2\", \"emp\": \"EMP0412345\", \"type\": \"Casual Leave\", \"typeId\": \"LT-1\", \"from\": \"today+5\", \"status\": \"Pending\"}],"
+                + " {\"id\": \"L-2\", \"emp\": \"EMP0412345\", \"type\": \"Casual Leave\", \"typeId\": \"LT-1\", \"from\": \"today+5\", \"status\": \"" + status2 + "\"}],"
                 + " \"balances\": [{\"emp\": \"EMP0412345\", \"typeId\": \"LT-1\", \"type\": \"Casual Leave\", \"booked\": " + booked + ", \"balance\": " + balance + "}]}";
         }
 
