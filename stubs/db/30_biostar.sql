@@ -1,5 +1,5 @@
 -- Stand-in for the site's SQL Server database procedures of the Biostar employee import
--- (GalneVan.5.cs; GalneVan.Service.cs's import steps): the API configuration, the import staging,
+-- (GalneVan.Imports.cs; GalneVan.Service.cs's import steps): the API configuration, the import staging,
 -- its move into TA_Employee, the organisation levels and the import error log.
 
 -- The API configuration screen's one row; syncEmp 0 turns the employee import off.
