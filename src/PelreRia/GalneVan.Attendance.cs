@@ -55,11 +55,11 @@ namespace PelreRia
                 {
                     if (Type == "I")
                     {
-                        string prFristIn = string.Empty;
-                        prFristIn = GetFirstIn(inClk_EmpId, inClockDate);
+                        string prFirstIn = string.Empty;
+                        prFirstIn = GetFirstIn(inClk_EmpId, inClockDate);
                         // Nothing is processed until a first in exists for the day. An empty
                         // string means either no punches were found or the lookup failed.
-                        if (prFristIn != string.Empty)
+                        if (prFirstIn != string.Empty)
                         {
                             if (dtblPermission.Rows.Count > 0)
                             {
@@ -130,7 +130,7 @@ namespace PelreRia
                                     string lateInGrace = "00:00";
                                     DateTime shift_intime, dtmProcessed;
                                     shift_intime = DateTime.Parse(inClockDate + " " + startTime, CI);
-                                    dtmProcessed = DateTime.Parse(prFristIn, CI);
+                                    dtmProcessed = DateTime.Parse(prFirstIn, CI);
                                     if (dtblShiftTiming.Rows[0]["Shift_GraceInTime"] != DBNull.Value && (Convert.ToString(dtblShiftTiming.Rows[0]["Shift_GraceInTime"]) != string.Empty))
                                     {
                                         lateInGrace = Convert.ToString(dtblShiftTiming.Rows[0]["Shift_GraceInTime"]);
@@ -167,20 +167,20 @@ namespace PelreRia
 
                             if (Results.Rows.Count == 0)
                             {
-                                InsertAndUpdateProcessedData(inClk_EmpId, inClockDate, gintShiftId, DateTime.Parse(prFristIn, CI).ToShortTimeString(), "Present", strClk_Status, "I", lateIn, lateInMins, clockAddress);
+                                InsertAndUpdateProcessedData(inClk_EmpId, inClockDate, gintShiftId, DateTime.Parse(prFirstIn, CI).ToShortTimeString(), "Present", strClk_Status, "I", lateIn, lateInMins, clockAddress);
                             }
                             else
                             {
                                 // When this punch is not the one that set the first in, the stored
                                 // in-notation is kept instead of being overwritten by this punch's
                                 // status.
-                                if ((inClk_Time != DateTime.Parse(prFristIn, CI).ToShortTimeString()) && (Convert.ToString(Results.Rows[0]["InNotation"]) != string.Empty))
+                                if ((inClk_Time != DateTime.Parse(prFirstIn, CI).ToShortTimeString()) && (Convert.ToString(Results.Rows[0]["InNotation"]) != string.Empty))
                                 {
                                     strClk_Status = Convert.ToString(Results.Rows[0]["InNotation"]);
                                 }
                                 // The update reuses the key values already stored in the existing
                                 // row rather than the incoming ones.
-                                InsertAndUpdateProcessedData(Convert.ToString(Results.Rows[0]["Employee_Code_Id"]), Convert.ToString(Results.Rows[0]["Date"]), gintShiftId, DateTime.Parse(prFristIn, CI).ToShortTimeString(), "Present", strClk_Status, "UI", lateIn, lateInMins, clockAddress);
+                                InsertAndUpdateProcessedData(Convert.ToString(Results.Rows[0]["Employee_Code_Id"]), Convert.ToString(Results.Rows[0]["Date"]), gintShiftId, DateTime.Parse(prFirstIn, CI).ToShortTimeString(), "Present", strClk_Status, "UI", lateIn, lateInMins, clockAddress);
                             }
                         }
 
@@ -224,15 +224,15 @@ namespace PelreRia
                                 if (endTime != string.Empty)
                                 {
                                     string earlyOutGrace = "00:00";
-                                    DateTime shift_intime, dtmProcessed, shift_intimeWithGrace;
-                                    shift_intime = DateTime.Parse(inClockDate + " " + endTime, CI);
+                                    DateTime shift_outtime, dtmProcessed, shift_outtimeWithGrace;
+                                    shift_outtime = DateTime.Parse(inClockDate + " " + endTime, CI);
                                     dtmProcessed = DateTime.Parse(prLastOut, CI);
 
                                     // shiftTime stays default(DateTime), which is midnight,
                                     // "12:00:00 AM", when the shift row has no start time. In that
                                     // case the overnight check below never fires.
                                     string strOutFromDatetime = shiftTime.ToString("hh:mm:ss tt", CI);
-                                    string strOutToDatetime = shift_intime.ToString("hh:mm:ss tt", CI);
+                                    string strOutToDatetime = shift_outtime.ToString("hh:mm:ss tt", CI);
 
                                     // Both times are formatted as "hh:mm:ss tt", so characters
                                     // 9-10 hold the AM/PM marker. For example, "09:30:00 PM" gives
@@ -241,7 +241,7 @@ namespace PelreRia
                                     // moved forward one day.
                                     if (((strOutFromDatetime).Substring(9, 2) == "PM") && ((strOutToDatetime).Substring(9, 2) == "AM"))
                                     {
-                                        shift_intime = shift_intime.AddDays(1);
+                                        shift_outtime = shift_outtime.AddDays(1);
                                     }
 
                                     if (dtblShiftTiming.Rows[0]["Shift_GraceOutTime"] != DBNull.Value && (Convert.ToString(dtblShiftTiming.Rows[0]["Shift_GraceOutTime"]) != string.Empty))
@@ -252,12 +252,12 @@ namespace PelreRia
                                     // itself is still measured from the unreduced end. For
                                     // example, with an 18:00 end, 10 minutes grace and a last out
                                     // at 17:45, early out is 15 minutes.
-                                    shift_intimeWithGrace = shift_intime.Subtract(DateTime.Parse(earlyOutGrace, CI).TimeOfDay);
-                                    if (dtmProcessed < shift_intimeWithGrace)
+                                    shift_outtimeWithGrace = shift_outtime.Subtract(DateTime.Parse(earlyOutGrace, CI).TimeOfDay);
+                                    if (dtmProcessed < shift_outtimeWithGrace)
                                     {
-                                        // shift_intime here holds the expected end time, possibly
-                                        // moved to the next day above, not the shift start.
-                                        time = shift_intime.Subtract(dtmProcessed);
+                                        // Measured from the expected end, possibly moved to the
+                                        // next day above.
+                                        time = shift_outtime.Subtract(dtmProcessed);
                                         // This uses the same truncation as late-in: whole minutes
                                         // only, with the fraction discarded.
                                         if (Convert.ToString(time.TotalMinutes).Contains("."))
@@ -397,9 +397,9 @@ namespace PelreRia
                 SqlParameter pLateIn = new SqlParameter("@LateIn", LateIn);
                 SqlParameter pLateInMins = new SqlParameter("@LateInMins", LateInMins); SqlParameter pType = new SqlParameter("@Type", Type);
 
-                SqlParameter plat = new SqlParameter("@ClockAddress", clockAddress);
+                SqlParameter pClockAddress = new SqlParameter("@ClockAddress", clockAddress);
 
-                SqlParameter[] paramCollection = { pEmployee_Code_Id, pDate, pShift_Id, pIntime, pAttendance, pInNotation, pLateIn, pLateInMins, pType, plat };
+                SqlParameter[] paramCollection = { pEmployee_Code_Id, pDate, pShift_Id, pIntime, pAttendance, pInNotation, pLateIn, pLateInMins, pType, pClockAddress };
                 objDatafunction.ExecuteQueryUsingParameter(paramCollection, "Proc_TA_InsertAndUpdateProcessedData");
             }
             catch (Exception exp)
@@ -417,11 +417,11 @@ namespace PelreRia
             DataTable dtblPermission = new DataTable();
             try
             {
-                SqlParameter pInDate = new SqlParameter("@gintShiftId", gintShiftId);
-                SqlParameter pOutDate = new SqlParameter("@Shift_StartTime", Shift_StartTime);
-                SqlParameter pStatus = new SqlParameter("@Permission_FromTime", Permission_FromTime);
-                SqlParameter pNote = new SqlParameter("@Permission_ToTime", Permission_ToTime);
-                SqlParameter[] collection = { pInDate, pOutDate, pStatus, pNote };
+                SqlParameter pShiftId = new SqlParameter("@gintShiftId", gintShiftId);
+                SqlParameter pShift_StartTime = new SqlParameter("@Shift_StartTime", Shift_StartTime);
+                SqlParameter pPermission_FromTime = new SqlParameter("@Permission_FromTime", Permission_FromTime);
+                SqlParameter pPermission_ToTime = new SqlParameter("@Permission_ToTime", Permission_ToTime);
+                SqlParameter[] collection = { pShiftId, pShift_StartTime, pPermission_FromTime, pPermission_ToTime };
                 dtblPermission = objDatafunction.GettingDatasetUsingParameter(collection, "Proc_TA_CheckingPermissionAvailedDuringShiftStartTime");
             }
             catch (Exception exp)
@@ -499,17 +499,17 @@ namespace PelreRia
             {
                 if (inClk_Type == "I")
                 {
-                    string prFristIn = string.Empty;
+                    string prFirstIn = string.Empty;
                     // The date comes from gstrClockDate, not inClk_Date. inClk_Date appears only
                     // in the error log.
-                    prFristIn = GetFirstIn(inClk_EmpId, gstrClockDate);
-                    if (prFristIn != string.Empty)
+                    prFirstIn = GetFirstIn(inClk_EmpId, gstrClockDate);
+                    if (prFirstIn != string.Empty)
                     {
 
                         dtbProcessedData = CheckingDataAlreadyExistsInProcessedData(inClk_EmpId, gstrClockDate, "I");
                         if (dtbProcessedData.Rows.Count == 0)
                         {
-                            InsertAndUpdateProcessedData(inClk_EmpId, gstrClockDate, gintShiftId, DateTime.Parse(prFristIn, CI).ToShortTimeString(), "Present", strClk_Status, "I", "00:00", 0, clockAddress);
+                            InsertAndUpdateProcessedData(inClk_EmpId, gstrClockDate, gintShiftId, DateTime.Parse(prFirstIn, CI).ToShortTimeString(), "Present", strClk_Status, "I", "00:00", 0, clockAddress);
                         }
                         else
                         {
@@ -519,16 +519,16 @@ namespace PelreRia
                             if ((dtbProcessedData.Rows[0]["InTime"] != DBNull.Value) && (Convert.ToString(dtbProcessedData.Rows[0]["InTime"]) != string.Empty))
                             {
                                 Result = Convert.ToString(dtbProcessedData.Rows[0]["InTime"]);
-                                if ((Result != DateTime.Parse(prFristIn, CI).ToShortTimeString()) && (Convert.ToString(dtbProcessedData.Rows[0]["InNotation"]) != string.Empty))
+                                if ((Result != DateTime.Parse(prFirstIn, CI).ToShortTimeString()) && (Convert.ToString(dtbProcessedData.Rows[0]["InNotation"]) != string.Empty))
                                 {
                                     strClk_Status = Convert.ToString(dtbProcessedData.Rows[0]["InNotation"]);
                                 }
                             }
-                            if (Result != DateTime.Parse(prFristIn, CI).ToShortTimeString())
+                            if (Result != DateTime.Parse(prFirstIn, CI).ToShortTimeString())
                             {
-                                InsertAndUpdateProcessedData(Convert.ToString(dtbProcessedData.Rows[0]["Employee_Code_Id"]), Convert.ToString(dtbProcessedData.Rows[0]["Date"]), gintShiftId, DateTime.Parse(prFristIn, CI).ToShortTimeString(), "Present", strClk_Status, "UI", "00:00", 0, clockAddress);
+                                InsertAndUpdateProcessedData(Convert.ToString(dtbProcessedData.Rows[0]["Employee_Code_Id"]), Convert.ToString(dtbProcessedData.Rows[0]["Date"]), gintShiftId, DateTime.Parse(prFirstIn, CI).ToShortTimeString(), "Present", strClk_Status, "UI", "00:00", 0, clockAddress);
                             }
-                            else if (Result == DateTime.Parse(prFristIn, CI).ToShortTimeString())
+                            else if (Result == DateTime.Parse(prFirstIn, CI).ToShortTimeString())
                             {
                                 // The stored in-time already equals the first in. Type "U" is
                                 // passed with shift 0 and blank fields instead of rewriting the

@@ -217,13 +217,13 @@ namespace PelreRia
 
                 // The name strings, not the variable names, bind to the procedure's parameters.
                 // Several locals here carry a different parameter name than they suggest.
-                SqlParameter par_Id = new SqlParameter("@inClk_DeviceId", (object)inClk_DeviceId);
-                SqlParameter parOutDeviceId = new SqlParameter("@inClk_Date", inClk_Date);
-                SqlParameter parInDeviceId = new SqlParameter("@inClk_Time", inClk_Time);
-                SqlParameter parInDate = new SqlParameter("@inClk_Type", inPunchType);
-                SqlParameter parInTime = new SqlParameter("@inClk_Remarks", inClk_Remarks);
+                SqlParameter parDeviceId = new SqlParameter("@inClk_DeviceId", (object)inClk_DeviceId);
+                SqlParameter parDate = new SqlParameter("@inClk_Date", inClk_Date);
+                SqlParameter parTime = new SqlParameter("@inClk_Time", inClk_Time);
+                SqlParameter parPunchType = new SqlParameter("@inClk_Type", inPunchType);
+                SqlParameter parRemarks = new SqlParameter("@inClk_Remarks", inClk_Remarks);
 
-                SqlParameter parInPunchType = new SqlParameter("@inClk_User", inClk_User);
+                SqlParameter parUser = new SqlParameter("@inClk_User", inClk_User);
                 // This gstrClockDate is the method argument, which hides the class field of the
                 // same name. Out-side callers pass string.Empty.
                 SqlParameter parClockDate = new SqlParameter("@gstrClockDate", (object)gstrClockDate);
@@ -233,12 +233,12 @@ namespace PelreRia
                 SqlParameter parRecordFromClockdetails = new SqlParameter("@RecordFromClockdetails", (object)RecordFromClockdetails);
                 SqlParameter parPunchTypeRemarksId = new SqlParameter("@strPunchTypeRemarksId", (object)strPunchTypeRemarksId);
 
-                SqlParameter[] parAllInAndOut = { par_Id, 
-                                                parOutDeviceId,
-                                                parInDeviceId,
-                                                parInDate,
-                                                parInTime,
-                                                parInPunchType,
+                SqlParameter[] parAllInAndOut = { parDeviceId, 
+                                                parDate,
+                                                parTime,
+                                                parPunchType,
+                                                parRemarks,
+                                                parUser,
                                                 parClockDate,
                                                 parStatus,
                                                 parClk_Id,
@@ -480,7 +480,7 @@ namespace PelreRia
                         string strOutDate = string.Empty;
                         string strOutTime = string.Empty;
                         string strInPunchType = string.Empty;
-                        string strInReamrks = string.Empty;
+                        string strInRemarks = string.Empty;
 
                         if (dtDatafromClockdetails.Rows[0]["Clk_EmpId"] != System.DBNull.Value && System.Convert.ToString(dtDatafromClockdetails.Rows[0]["Clk_EmpId"]) != string.Empty)
                             strEmpId = System.Convert.ToString(dtDatafromClockdetails.Rows[0]["Clk_EmpId"]);
@@ -498,7 +498,7 @@ namespace PelreRia
                             strOldPunchTypeRemarksId = System.Convert.ToString(dtDatafromClockdetails.Rows[0]["PunchType_Remarks"]);
 
                         if (dtDatafromClockdetails.Rows[0]["Clk_Remarks"] != System.DBNull.Value && System.Convert.ToString(dtDatafromClockdetails.Rows[0]["Clk_Remarks"]) != string.Empty)
-                            strInReamrks = System.Convert.ToString(dtDatafromClockdetails.Rows[0]["Clk_Remarks"]);
+                            strInRemarks = System.Convert.ToString(dtDatafromClockdetails.Rows[0]["Clk_Remarks"]);
 
                         if (strEmpId != string.Empty
                             && strOutDeviceId1 != string.Empty

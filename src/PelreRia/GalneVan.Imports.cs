@@ -341,11 +341,11 @@ namespace PelreRia
                 SqlParameter[] objParam = { };
                 dataset = objDatafunction.GetDatasetUsingParameter(objParam, "Proc_TA_AllActiveEmployees");
             }
-            catch (Exception datasetobject)
+            catch (Exception ex)
             {
-                EmployeeErrorLogs("Proc_TA_AllActiveEmployees", datasetobject.ToString());
-                WriteErrorToEventLog("4.0SyncAttendanceService", "Error message: " + datasetobject.ToString());
-                throw datasetobject;
+                EmployeeErrorLogs("Proc_TA_AllActiveEmployees", ex.ToString());
+                WriteErrorToEventLog("4.0SyncAttendanceService", "Error message: " + ex.ToString());
+                throw ex;
             }
             return dataset.Tables[0];
         }
@@ -580,10 +580,10 @@ namespace PelreRia
                 SqlParameter[] objParam = { LogId };
                 objDatafunction.ExecuteQueryUsingParameter(objParam, "Proc_TA_UpdateAPIEmployeeLogs");
             }
-            catch (Exception datasetobject)
+            catch (Exception ex)
             {
-                EmployeeErrorLogs("Proc_TA_UpdateAPIEmployeeLogs", datasetobject.ToString());
-                WriteErrorToEventLog("4.0SyncAttendanceService", "Error message: " + datasetobject.ToString());
+                EmployeeErrorLogs("Proc_TA_UpdateAPIEmployeeLogs", ex.ToString());
+                WriteErrorToEventLog("4.0SyncAttendanceService", "Error message: " + ex.ToString());
             }
         }
 
@@ -618,9 +618,9 @@ namespace PelreRia
                 SqlParameter[] objParam = { Employee_Code, error };
                 objDatafunction.ExecuteQueryUsingParameter(objParam, "Proc_Ta_EmployeeErrorLog");
             }
-            catch (Exception datasetobject)
+            catch (Exception ex)
             {
-                WriteErrorToEventLog("4.0SyncAttendanceService", "Error message: " + datasetobject.ToString());
+                WriteErrorToEventLog("4.0SyncAttendanceService", "Error message: " + ex.ToString());
             }
         }
 
@@ -698,11 +698,11 @@ namespace PelreRia
                 CreateUpdateMasterDataLevelsChild(true);
 
             }
-            catch (Exception datasetobject)
+            catch (Exception ex)
             {
                 // The procedure name is logged in place of an employee code.
-                EmployeeErrorLogs("Proc_TA_InsertImportMasterData", datasetobject.ToString());
-                WriteErrorToEventLog("4.0SyncAttendanceService", "1084 Error message: " + datasetobject.ToString());
+                EmployeeErrorLogs("Proc_TA_InsertImportMasterData", ex.ToString());
+                WriteErrorToEventLog("4.0SyncAttendanceService", "1084 Error message: " + ex.ToString());
             }
 
         }
@@ -719,10 +719,10 @@ namespace PelreRia
                 objDatafunction.ExecuteQueryUsingParameter(objParam, "Proc_TA_InsertMasterDataLevelsParent");
 
             }
-            catch (Exception datasetobject)
+            catch (Exception ex)
             {
-                EmployeeErrorLogs("Proc_TA_InsertMasterDataLevelsParent", datasetobject.ToString());
-                WriteErrorToEventLog("4.0SyncAttendanceService", "Error message: " + datasetobject.ToString());
+                EmployeeErrorLogs("Proc_TA_InsertMasterDataLevelsParent", ex.ToString());
+                WriteErrorToEventLog("4.0SyncAttendanceService", "Error message: " + ex.ToString());
             }
             
         }

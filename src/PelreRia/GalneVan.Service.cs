@@ -193,7 +193,8 @@ namespace PelreRia
             Execute("Proc_TA_UpdateProcessFlagFromPrevToNextDay", new SqlParameter("@inClk_EmpId", inClk_EmpId), new SqlParameter("@inDate", inDate));
         }
 
-        // Steps 2 to 4 of an employee import; like step 1 they log their own errors.
+        // The procedures that follow InsertMasterDataLevelsParent in an employee import; like it they log
+        // their own errors.
         public void UpdateMasterDataLevelsParent()
         {
             ImportStep("Proc_TA_UpdateMasterDataLevelsParent");
@@ -215,10 +216,10 @@ namespace PelreRia
             {
                 Execute(storedProcedureName, parameters);
             }
-            catch (Exception datasetobject)
+            catch (Exception ex)
             {
-                EmployeeErrorLogs(storedProcedureName, datasetobject.ToString());
-                WriteErrorToEventLog("4.0SyncAttendanceService", "Error message: " + datasetobject.ToString());
+                EmployeeErrorLogs(storedProcedureName, ex.ToString());
+                WriteErrorToEventLog("4.0SyncAttendanceService", "Error message: " + ex.ToString());
             }
         }
     }

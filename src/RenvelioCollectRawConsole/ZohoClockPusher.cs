@@ -99,7 +99,7 @@ namespace RenvelioCollectRawConsole
         /// When set, neither the shift end nor the check-out delay is waited for: the last punch
         /// is sent as check-out right away.
         /// </summary>
-        public bool NoRenveLios { get; set; }
+        public bool NoWait { get; set; }
 
         /// <summary>Result of the last run (for the console).</summary>
         public int LastCandidates { get; private set; }
@@ -312,7 +312,7 @@ namespace RenvelioCollectRawConsole
                 // When the only push source is "Device", only days with device punches are asked
                 // for, whatever the setting says.
                 if (_pushSources.Count == 1 && _pushSources.Contains("Device")) onlyDeviceDays = true;
-                bool shiftEnd = _outAfterShiftEnd && !_shiftProcMissing && !NoRenveLios;
+                bool shiftEnd = _outAfterShiftEnd && !_shiftProcMissing && !NoWait;
                 DataTable candidates = null;
                 if (shiftEnd)
                 {
@@ -398,7 +398,7 @@ namespace RenvelioCollectRawConsole
                     }
                     else
                     {
-                        checkOut = lastPunch > firstPunch && (NoRenveLios || lastPunch <= outBefore) ? lastPunch : (DateTime?)null;
+                        checkOut = lastPunch > firstPunch && (NoWait || lastPunch <= outBefore) ? lastPunch : (DateTime?)null;
                     }
                     string inSource = candidates.Columns.Contains("InSource") && row["InSource"] != DBNull.Value ? Convert.ToString(row["InSource"], Invariant) : null;
                     string outSource = candidates.Columns.Contains("OutSource") && row["OutSource"] != DBNull.Value ? Convert.ToString(row["OutSource"], Invariant) : null;
