@@ -12,7 +12,7 @@ namespace PelreRia
 {
     public partial class GalneVan : ServiceBase
     {
-        // Step 3 of the cycle: reads the punch table of each configured device database and stores its rows as raw
+        // Reads the punch table of each configured device database and stores its rows as raw
         // punches (a punch already stored is skipped). A device database that fails is logged; the others are still read.
         private void CollectDevicePunches()
         {

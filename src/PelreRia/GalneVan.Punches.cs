@@ -7,7 +7,7 @@ namespace PelreRia
 {
     public partial class GalneVan : ServiceBase
     {
-        // Step 5: each raw punch not yet processed becomes clock details (in/out pair lines) and the
+        // Each raw punch not yet processed becomes clock details (in/out pair lines) and the
         // day's processed attendance, and its raw row is flagged 1 (processed) or 2 (duplicate);
         // ReplaceAndInsert itself flags 4 for a punch that is neither in nor out. A punch that fails
         // is logged and left unflagged, so the next cycle tries it again.

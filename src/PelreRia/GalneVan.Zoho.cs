@@ -9,7 +9,7 @@ using RenvelioCollectRawConsole;
 namespace PelreRia
 {
     // The host of the Zoho classes (namespace RenvelioCollectRawConsole) in the collection cycle:
-    // step 4 collects from Zoho People, step 6 posts and pushes.
+    // CollectZohoPunches collects from Zoho People, PostToZoho posts and pushes.
     public partial class GalneVan : ServiceBase
     {
         private ZohoEmployeeMapper zohoMapper;

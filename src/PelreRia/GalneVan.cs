@@ -512,7 +512,7 @@ namespace PelreRia
             return blShiftType;
         }
 
-        // get punch type from db according to device id and clk type (step 2)
+        // get punch type from db according to device id and clk type
         public string GetPunchType(string inClk_DeviceId, string inClk_Type)
         {
             // On a database error this logs and returns an empty string, so callers cannot tell a

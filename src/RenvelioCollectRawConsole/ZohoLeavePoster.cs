@@ -64,15 +64,15 @@ namespace RenvelioCollectRawConsole
             // sanction applications automatically.
             if (_followZoho) _postStatus = "Approved"; // only used if the Zoho status cannot be read
             // A non-numeric setting makes int.Parse throw, so the poster cannot be constructed.
-            _userId = int.Parse(Setting("Zoho_LeavePostUserId", "1"), CultureInfo.InvariantCulture);
-            _maxPerRun = int.Parse(Setting("Zoho_LeavePostMaxPerRun", "100"), CultureInfo.InvariantCulture);
+            _userId = int.Parse(Setting("Zoho_LeavePostUserId", "1"), Invariant);
+            _maxPerRun = int.Parse(Setting("Zoho_LeavePostMaxPerRun", "100"), Invariant);
             _autoCreateTypes = string.Equals(Setting("Zoho_LeaveAutoCreateTypes", "true"), "true", StringComparison.OrdinalIgnoreCase);
             _matchIgnoreRegion = string.Equals(Setting("Zoho_LeaveMatchIgnoreRegion", "true"), "true", StringComparison.OrdinalIgnoreCase);
             string configuredTemplate = ZohoConfigStore.Get("Zoho_LeavePolicyTemplateType");
             // The template stays empty, never null, when unset. Later code checks its length and
             // passes it to the procedures.
             _templateType = string.IsNullOrWhiteSpace(configuredTemplate) ? "" : configuredTemplate.Trim();
-            _newTypeDefaultDays = decimal.Parse(Setting("Zoho_LeaveNewTypeDefaultDays", "100"), NumberStyles.Number, CultureInfo.InvariantCulture);
+            _newTypeDefaultDays = decimal.Parse(Setting("Zoho_LeaveNewTypeDefaultDays", "100"), NumberStyles.Number, Invariant);
             // These three switches are on unless the setting is exactly "false". The earlier
             // switches are off unless the setting is exactly "true", so a misspelt value behaves
             // differently for each group.

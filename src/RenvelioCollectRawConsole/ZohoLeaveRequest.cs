@@ -1,18 +1,11 @@
 using System;
-using System.Net.NetworkInformation;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Security.Cryptography.X509Certificates;
-using Npgsql;
 using System.Data;
-using Newtonsoft.Json;
 
 namespace RenvelioCollectRawConsole
 {
-    // ─────────────────────────────────────────────
-    // MODEL
-    // ─────────────────────────────────────────────
     public sealed class ZohoLeaveRequest
     {
         public string RecordId { get; set; }

@@ -1,4 +1,4 @@
--- Stand-in for the site's SQL Server database procedures of the punch processing (cycle step 5):
+-- Stand-in for the site's SQL Server database procedures of the punch processing (ProcessRawPunches):
 -- the raw punches to process, the device punch types, the clock details (in/out pair lines), the
 -- processed data (daily attendance), permission and leave.
 -- Dates and times arrive as US text: "6/4/2024", "9:10:00 AM", "6/4/2024 9:10:00 AM".
