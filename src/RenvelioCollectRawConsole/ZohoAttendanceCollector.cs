@@ -752,12 +752,12 @@ namespace RenvelioCollectRawConsole
             var recordId = Str(entry, "record_id") ?? "";
             // The creation time is the strongest clue. Failing that, a related record id marks the
             // entry. Failing both, the punch times themselves tell entries apart.
-            var onDutyClue = !string.IsNullOrWhiteSpace(createdTime) ? "created:" + createdTime
+            var entryClue = !string.IsNullOrWhiteSpace(createdTime) ? "created:" + createdTime
                 : !string.IsNullOrWhiteSpace(recordId + onDutyRecordId + hourlyPermissionRecordId) ? "related-record"
                 : "punch:" + Str(entry, "punch_in", "punch") + "|" + Str(entry, "punch_out", "punch");
             var identity = employeeId + "|"
                 + Str(entry, "origin_day") + "|"
-                + onDutyClue + "|"
+                + entryClue + "|"
                 + Str(entry, "created_by") + "|"
                 + recordId + "|"
                 + onDutyRecordId + "|"
@@ -990,28 +990,28 @@ namespace RenvelioCollectRawConsole
         private void ScheduleHistory(DateTime fromDate, DateTime toDate)
         {
             DateTime storedFrom, storedTo;
-            // A single & evaluates both parses, so storedTo is always assigned. hasPart is true
-            // only when both stored dates were read.
-            var hasPart = TryDate(Setting("Zoho_HistoryFrom", ""), out storedFrom) & TryDate(Setting("Zoho_HistoryTo", ""), out storedTo);
-            var fromPart = hasPart && storedFrom < fromDate ? storedFrom : fromDate;
-            var toPart = hasPart && storedTo > toDate ? storedTo : toDate;
+            // A single & evaluates both parses, so storedTo is always assigned. hasStoredRange is
+            // true only when both stored dates were read.
+            var hasStoredRange = TryDate(Setting("Zoho_HistoryFrom", ""), out storedFrom) & TryDate(Setting("Zoho_HistoryTo", ""), out storedTo);
+            var newFrom = hasStoredRange && storedFrom < fromDate ? storedFrom : fromDate;
+            var newTo = hasStoredRange && storedTo > toDate ? storedTo : toDate;
             // A stored range that already covers the request is left untouched, cursor included.
-            if (hasPart && fromPart == storedFrom && toPart == storedTo)
+            if (hasStoredRange && newFrom == storedFrom && newTo == storedTo)
             {
                 return;
             }
             var cursor = Setting("Zoho_HistoryCursor", "");
             // The cursor restarts only when the range grows to an earlier day. Growing later keeps
             // the read position.
-            if (!hasPart || fromPart < storedFrom)
+            if (!hasStoredRange || newFrom < storedFrom)
             {
-                cursor = fromPart.ToString("yyyy-MM-dd", Invariant) + "|0";
+                cursor = newFrom.ToString("yyyy-MM-dd", Invariant) + "|0";
             }
-            SaveSettingNow("Zoho_HistoryFrom", fromPart.ToString("yyyy-MM-dd", Invariant));
-            SaveSettingNow("Zoho_HistoryTo", toPart.ToString("yyyy-MM-dd", Invariant));
+            SaveSettingNow("Zoho_HistoryFrom", newFrom.ToString("yyyy-MM-dd", Invariant));
+            SaveSettingNow("Zoho_HistoryTo", newTo.ToString("yyyy-MM-dd", Invariant));
             SaveSettingNow("Zoho_HistoryCursor", cursor);
             _log("ZohoHistory", "Zoho keeps fetchLatestAttEntries to the last 10 hours; "
-                + fromPart.ToString(ZohoDateFormat, Invariant) + " - " + toPart.ToString(ZohoDateFormat, Invariant)
+                + newFrom.ToString(ZohoDateFormat, Invariant) + " - " + newTo.ToString(ZohoDateFormat, Invariant)
                 + " is read day by day with getAttendanceEntries over the next cycles.");
         }
 
@@ -1337,7 +1337,6 @@ namespace RenvelioCollectRawConsole
             {
                 throw new Exception("Zoho fetchLatestAttEntries failed (duration=" + duration + "): " + body);
             }
-            var inserted = 0;
             var employees = response["result"] as JArray;
             if (employees == null)
             {
@@ -1361,9 +1360,8 @@ namespace RenvelioCollectRawConsole
                         + " failed, continuing with the rest. " + ex.Message);
                 }
             }
-            inserted += latestNewPunches;
             _log("ZohoCollect", "fetchLatestAttEntries returned " + employees.Count + " employee record(s); " + latestNewPunches + " punch(es) were passed to Renvelio raw-data insertion.");
-            return inserted;
+            return latestNewPunches;
         }
 
         private int ProcessLatestEmployee(JToken employee)
@@ -1385,7 +1383,7 @@ namespace RenvelioCollectRawConsole
             return WalkLatestEntries(zohoEmployeeId, employeeCodeId, employee["entries"], false);
         }
 
-        private int WalkLatestEntries(string zohoEmployeeId, string employeeId, JToken token, bool regularised)
+        private int WalkLatestEntries(string zohoEmployeeId, string employeeCodeId, JToken token, bool regularised)
         {
             if (token == null)
             {
@@ -1401,17 +1399,17 @@ namespace RenvelioCollectRawConsole
                 {
                     // A day that passed through a regularization is stored under its own device code, so the raw data
                     // shows which rows are corrected ones.
-                    inserted += InsertPunch(employeeId, Str(obj, "checkInTime"), PunchDevice(_inDeviceId, regularised));
-                    inserted += InsertPunch(employeeId, Str(obj, "checkOutTime"), PunchDevice(_outDeviceId, regularised));
-                    SaveLatestAudit(zohoEmployeeId, employeeId, "In", Str(obj, "checkInTime"), Str(obj, "checkInLocation"), regularised);
-                    SaveLatestAudit(zohoEmployeeId, employeeId, "Out", Str(obj, "checkOutTime"), Str(obj, "checkOutLocation"), regularised);
+                    inserted += InsertPunch(employeeCodeId, Str(obj, "checkInTime"), PunchDevice(_inDeviceId, regularised));
+                    inserted += InsertPunch(employeeCodeId, Str(obj, "checkOutTime"), PunchDevice(_outDeviceId, regularised));
+                    SaveLatestAudit(zohoEmployeeId, employeeCodeId, "In", Str(obj, "checkInTime"), Str(obj, "checkInLocation"), regularised);
+                    SaveLatestAudit(zohoEmployeeId, employeeCodeId, "Out", Str(obj, "checkOutTime"), Str(obj, "checkOutLocation"), regularised);
                     return inserted;
                 }
                 foreach (var property in obj.Properties())
                 {
                     // Everything under a property whose name ends in "RegEntries" counts as
                     // regularized.
-                    inserted += WalkLatestEntries(zohoEmployeeId, employeeId, property.Value,
+                    inserted += WalkLatestEntries(zohoEmployeeId, employeeCodeId, property.Value,
                         regularised || property.Name.EndsWith("RegEntries", StringComparison.OrdinalIgnoreCase));
                 }
                 return inserted;
@@ -1421,7 +1419,7 @@ namespace RenvelioCollectRawConsole
             {
                 foreach (var item in array)
                 {
-                    inserted += WalkLatestEntries(zohoEmployeeId, employeeId, item, regularised);
+                    inserted += WalkLatestEntries(zohoEmployeeId, employeeCodeId, item, regularised);
                 }
             }
             return inserted;
@@ -1458,7 +1456,7 @@ namespace RenvelioCollectRawConsole
             });
         }
 
-        private int InsertPunch(string employeeId, string punchText, string deviceId)
+        private int InsertPunch(string employeeCodeId, string punchText, string deviceId)
         {
             if (String.IsNullOrWhiteSpace(punchText))
             {
@@ -1469,16 +1467,16 @@ namespace RenvelioCollectRawConsole
             // than lost without a trace.
             if (!DateTime.TryParseExact(punchText, PunchFormats, Invariant, DateTimeStyles.None, out parsedTime))
             {
-                throw new FormatException("Zoho punch cannot be parsed for employee " + employeeId + ": " + punchText);
+                throw new FormatException("Zoho punch cannot be parsed for employee " + employeeCodeId + ": " + punchText);
             }
             try
             {
-                _insertRawData(employeeId, deviceId, parsedTime.ToString("MM/dd/yyyy", Invariant), parsedTime.ToString("hh:mm tt", Invariant), deviceId);
+                _insertRawData(employeeCodeId, deviceId, parsedTime.ToString("MM/dd/yyyy", Invariant), parsedTime.ToString("hh:mm tt", Invariant), deviceId);
                 return 1;
             }
             catch (Exception ex)
             {
-                _log("ZohoCollect", "InsertPunch(); Employee " + employeeId + " " + punchText + " Error : " + ex.Message);
+                _log("ZohoCollect", "InsertPunch(); Employee " + employeeCodeId + " " + punchText + " Error : " + ex.Message);
                 // The error is rethrown after logging, so the caller counts the punch as failed
                 // and the checkpoint is held.
                 throw;
@@ -2142,12 +2140,10 @@ namespace RenvelioCollectRawConsole
                     if (report == null || report.Count == 0)
                         break;
                     // Only records not seen before are processed, and a page that adds nothing new stops the loop.
-                    var repeated = new JArray();
+                    var balanceRows = new JArray();
                     var addedThisPage = 0;
                     foreach (var empProp in report.Properties())
                     {
-                        // Employees already seen are skipped. A page with nothing new ends the
-                        // loop.
                         if (!seen.Add(empProp.Name))
                             continue;
                         addedThisPage++;
@@ -2161,20 +2157,20 @@ namespace RenvelioCollectRawConsole
                             zohoId = empProp.Name;
                         var employeeCodeId = ResolveEmployeeCodeId(zohoId, zohoName ?? "");
                         employees++;
-                        foreach (var tp in empObj.Properties())
+                        foreach (var typeProperty in empObj.Properties())
                         {
-                            if (tp.Name == "employee" || tp.Name == "totals")
+                            if (typeProperty.Name == "employee" || typeProperty.Name == "totals")
                                 continue;
-                            var typeObj = tp.Value as JObject;
+                            var typeObj = typeProperty.Value as JObject;
                             if (typeObj == null)
                                 continue;
-                            var typeMeta = leaveTypes != null ? leaveTypes[tp.Name] as JObject : null;
+                            var typeMeta = leaveTypes != null ? leaveTypes[typeProperty.Name] as JObject : null;
                             // The short keys are the staging format read by SaveLeaveBalances;
                             // renaming them breaks that reader.
-                            repeated.Add(new JObject(
+                            balanceRows.Add(new JObject(
                                 new JProperty("e", zohoId),
                                 new JProperty("c", string.IsNullOrWhiteSpace(employeeCodeId) ? null : employeeCodeId),
-                                new JProperty("t", tp.Name),
+                                new JProperty("t", typeProperty.Name),
                                 new JProperty("n", typeMeta != null ? TokenText(typeMeta["name"]) : null),
                                 new JProperty("u", typeMeta != null ? TokenText(typeMeta["unit"]) : null),
                                 new JProperty("k", typeObj["booked"]),
@@ -2182,9 +2178,9 @@ namespace RenvelioCollectRawConsole
                             rows++;
                         }
                     }
-                    if (repeated.Count > 0)
+                    if (balanceRows.Count > 0)
                     {
-                        SaveLeaveBalances(repeated.ToString(Newtonsoft.Json.Formatting.None), yearFrom, yearTo);
+                        SaveLeaveBalances(balanceRows.ToString(Newtonsoft.Json.Formatting.None), yearFrom, yearTo);
                     }
                     // A page shorter than 30 is the last one.
                     if (report.Count < pageSize || addedThisPage == 0)
@@ -2450,13 +2446,12 @@ namespace RenvelioCollectRawConsole
             var seenIds = new HashSet<string>(StringComparer.Ordinal);
             var skipped = 0;
             var calls = 0;
-            var ledgerFull = false;
+            var pageRepeated = false;
             var failedWindows = new List<string>();
             // Windows run from from to to in _leaveApiWindowDays steps; the last window ends at
             // to.
             for (var windowFrom = from.Date; windowFrom <= to.Date; windowFrom = windowFrom.AddDays(_leaveApiWindowDays))
             {
-                var first = windowFrom;
                 var last = windowFrom.AddDays(_leaveApiWindowDays - 1) < to.Date ? windowFrom.AddDays(_leaveApiWindowDays - 1) : to.Date;
                 // Paging (limit + startIndex) for a Zoho plan that caps records per response.
                 try
@@ -2477,7 +2472,7 @@ namespace RenvelioCollectRawConsole
                             {
                                 // Every id counts, even one whose record cannot be parsed, so the
                                 // snapshot lists all ids Zoho returned.
-                                seenIds.Add(recordId.Trim()); // every id the window returned, for supervising the staging table
+                                seenIds.Add(recordId.Trim());
                                 if (idsInWindow.Add(recordId.Trim()))
                                     newIdsThisPage += 1;
                             }
@@ -2506,7 +2501,7 @@ namespace RenvelioCollectRawConsole
                         {
                             // A full page brought no new records: the endpoint returns the same lines on every page,
                             // so a startIndex offset would loop forever.
-                            ledgerFull = true;
+                            pageRepeated = true;
                             break;
                         }
                         startIndex += records.Count;
@@ -2536,10 +2531,10 @@ namespace RenvelioCollectRawConsole
                 throw new Exception("Leave API sync failed for every window: " + string.Join(" | ", failedWindows.ToArray()));
             }
             // Only a complete read (no failed window, no repeated page) is published as the snapshot of Zoho's ids.
-            _leaveReadComplete = failedWindows.Count == 0 && !ledgerFull;
+            _leaveReadComplete = failedWindows.Count == 0 && !pageRepeated;
             // The snapshot is published only for a complete read without extra parameters, since a
             // filter would hide ids that still exist.
-            if (failedWindows.Count == 0 && !ledgerFull && seenIds.Count > 0 && _leaveApiParams.Length == 0)
+            if (failedWindows.Count == 0 && !pageRepeated && seenIds.Count > 0 && _leaveApiParams.Length == 0)
             {
                 ZohoLeaveApiSnapshot.Publish(from.Date, to.Date, seenIds);
             }
@@ -3042,7 +3037,6 @@ namespace RenvelioCollectRawConsole
             // Live attendance reads take the whole budget; every other call declines once the non-live share
             // is used.
             var live = IsLiveApi(api);
-            // Live reads skip the budget and use the whole quota, including the reserve.
             if (!live && !WithinBudget("ZohoBudget " + api))
             {
                 throw new ZohoBudgetException("Zoho API budget for today is used; " + api + " was not called and continues tomorrow.");
@@ -3114,7 +3108,6 @@ namespace RenvelioCollectRawConsole
                             throw new ZohoScopeException("Zoho says the refresh token lacks the OAuth scope for "
                                 + module + " (" + url + "): " + body);
                         }
-                        // The cached access token may have expired between cycles, so drop it and re-issue once.
                         if (attempt == 0)
                         {
                             // The cached token is dropped and the request sent once more with a
@@ -3133,7 +3126,6 @@ namespace RenvelioCollectRawConsole
                     if ((int)response.StatusCode >= 500)
                     {
                         var serverBody = ReadBody(response);
-                        // A Zoho server fault: pause (10, then 20 seconds) before asking again.
                         if (attempt < 2)
                         {
                             // Waits 10 s, then 20 s; the third server error throws

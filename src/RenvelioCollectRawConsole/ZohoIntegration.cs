@@ -394,10 +394,10 @@ namespace RenvelioCollectRawConsole
         // True when the employee name keys one or more employees.
         public bool HasNameCandidate(string employeeName)
         {
-            HashSet<string> candidatesList;
+            HashSet<string> candidates;
             // True even when the name is ambiguous, unlike ResolveName, which needs exactly one
             // match.
-            return _codesByName.TryGetValue(NormalizeName(employeeName), out candidatesList) && candidatesList.Count > 0;
+            return _codesByName.TryGetValue(NormalizeName(employeeName), out candidates) && candidates.Count > 0;
         }
 
         static void Add(Dictionary<string, HashSet<string>> map, string key, string code)
@@ -420,7 +420,7 @@ namespace RenvelioCollectRawConsole
 
         static string NormalizeName(params string[] parts)
         {
-            string joined = string.Join(" ", parts ?? new string[0] { });
+            string joined = string.Join(" ", parts ?? new string[0]);
             // Splitting on an empty separator array splits on whitespace, so runs of spaces, tabs
             // or blank parts collapse to one space.
             string[] tokens = joined.Split(new char[0], StringSplitOptions.RemoveEmptyEntries);
