@@ -151,7 +151,7 @@ namespace PelreRia
                             //Inserting the replaced in details again
                             InsertInAndOutDetails(strEmpId, strInDeviceId1,
                                                 DateTime.Parse(strInDate, CI).ToShortDateString(), strInTime,
-                                                System.Convert.ToString(strInPunchType), inClk_Remarks,
+                                                strInPunchType, inClk_Remarks,
                                                 inClk_User, inClk_Status, "I", "");
                         }
 
@@ -160,9 +160,9 @@ namespace PelreRia
                     {
 
                         //If the not mapped line does not exists then internally call in process
-                        InsertUpdateInDetails(inClk_EmpId, inClk_DeviceId, DateTime.Parse(System.Convert.ToString(inClk_Date), CI).ToShortDateString(),
-                                                System.Convert.ToString(inClk_Time),
-                                                System.Convert.ToString(inClk_Type), inClk_Remarks, inClk_User,
+                        InsertUpdateInDetails(inClk_EmpId, inClk_DeviceId, DateTime.Parse(inClk_Date, CI).ToShortDateString(),
+                                                inClk_Time,
+                                                inClk_Type, inClk_Remarks, inClk_User,
                                                 inClk_Status, strOutDeviceId);
                     }
                 }
@@ -185,10 +185,10 @@ namespace PelreRia
             try
             {
 
-                SqlParameter parEmpNo = new SqlParameter("@inClk_EmpId", (object)inClk_EmpId);
+                SqlParameter parEmpNo = new SqlParameter("@inClk_EmpId", inClk_EmpId);
                 // The device id is always sent as @strOutDeviceId whatever the direction. @Type
                 // carries "I" or "O".
-                SqlParameter parOutDeviceId = new SqlParameter("@strOutDeviceId", (object)strInDeviceId);
+                SqlParameter parOutDeviceId = new SqlParameter("@strOutDeviceId", strInDeviceId);
                 SqlParameter parInDateTime = new SqlParameter("@strInDateTime", strOutDateTime);
                 SqlParameter parType = new SqlParameter("@Type", Type);
 
@@ -217,7 +217,7 @@ namespace PelreRia
 
                 // The name strings, not the variable names, bind to the procedure's parameters.
                 // Several locals here carry a different parameter name than they suggest.
-                SqlParameter parDeviceId = new SqlParameter("@inClk_DeviceId", (object)inClk_DeviceId);
+                SqlParameter parDeviceId = new SqlParameter("@inClk_DeviceId", inClk_DeviceId);
                 SqlParameter parDate = new SqlParameter("@inClk_Date", inClk_Date);
                 SqlParameter parTime = new SqlParameter("@inClk_Time", inClk_Time);
                 SqlParameter parPunchType = new SqlParameter("@inClk_Type", inPunchType);
@@ -226,12 +226,12 @@ namespace PelreRia
                 SqlParameter parUser = new SqlParameter("@inClk_User", inClk_User);
                 // This gstrClockDate is the method argument, which hides the class field of the
                 // same name. Out-side callers pass string.Empty.
-                SqlParameter parClockDate = new SqlParameter("@gstrClockDate", (object)gstrClockDate);
-                SqlParameter parStatus = new SqlParameter("@inClk_Status", (object)inClk_Status);
-                SqlParameter parClk_Id = new SqlParameter("@Clk_Id", (object)clockID);
-                SqlParameter parType = new SqlParameter("@Type", (object)type);
-                SqlParameter parRecordFromClockdetails = new SqlParameter("@RecordFromClockdetails", (object)RecordFromClockdetails);
-                SqlParameter parPunchTypeRemarksId = new SqlParameter("@strPunchTypeRemarksId", (object)strPunchTypeRemarksId);
+                SqlParameter parClockDate = new SqlParameter("@gstrClockDate", gstrClockDate);
+                SqlParameter parStatus = new SqlParameter("@inClk_Status", inClk_Status);
+                SqlParameter parClk_Id = new SqlParameter("@Clk_Id", clockID);
+                SqlParameter parType = new SqlParameter("@Type", type);
+                SqlParameter parRecordFromClockdetails = new SqlParameter("@RecordFromClockdetails", RecordFromClockdetails);
+                SqlParameter parPunchTypeRemarksId = new SqlParameter("@strPunchTypeRemarksId", strPunchTypeRemarksId);
 
                 SqlParameter[] parAllInAndOut = { parDeviceId, 
                                                 parDate,
@@ -280,18 +280,18 @@ namespace PelreRia
 
             try
             {
-                SqlParameter parCompanyId = new SqlParameter("@gstrCompanyId", (object)gstrCompanyId);
-                SqlParameter parEmpId = new SqlParameter("@inClk_EmpId", (object)inClk_EmpId);
-                SqlParameter parDeviceId = new SqlParameter("@inClk_DeviceId", (object)inClk_DeviceId);
-                SqlParameter parDate = new SqlParameter("@inClk_Date", (object)inClk_Date);
-                SqlParameter parTime = new SqlParameter("@inClk_Time", (object)inClk_Time);
-                SqlParameter parPunchType = new SqlParameter("@inPunchType", (object)inPunchType);
-                SqlParameter parClockDate = new SqlParameter("@gstrClockDate", (object)gstrClockDate);
-                SqlParameter parRemarks = new SqlParameter("@inClk_Remarks", (object)inClk_Remarks);
-                SqlParameter parUser = new SqlParameter("@inClk_User", (object)inClk_User);
-                SqlParameter parStatus = new SqlParameter("@inClk_Status", (object)inClk_Status);
-                SqlParameter parInOrOut = new SqlParameter("@Type", (object)Type);
-                SqlParameter parPunchTypeRemarks = new SqlParameter("@PunchType_Remarks", (object)PunchType_Remarks);
+                SqlParameter parCompanyId = new SqlParameter("@gstrCompanyId", gstrCompanyId);
+                SqlParameter parEmpId = new SqlParameter("@inClk_EmpId", inClk_EmpId);
+                SqlParameter parDeviceId = new SqlParameter("@inClk_DeviceId", inClk_DeviceId);
+                SqlParameter parDate = new SqlParameter("@inClk_Date", inClk_Date);
+                SqlParameter parTime = new SqlParameter("@inClk_Time", inClk_Time);
+                SqlParameter parPunchType = new SqlParameter("@inPunchType", inPunchType);
+                SqlParameter parClockDate = new SqlParameter("@gstrClockDate", gstrClockDate);
+                SqlParameter parRemarks = new SqlParameter("@inClk_Remarks", inClk_Remarks);
+                SqlParameter parUser = new SqlParameter("@inClk_User", inClk_User);
+                SqlParameter parStatus = new SqlParameter("@inClk_Status", inClk_Status);
+                SqlParameter parInOrOut = new SqlParameter("@Type", Type);
+                SqlParameter parPunchTypeRemarks = new SqlParameter("@PunchType_Remarks", PunchType_Remarks);
 
                 SqlParameter[] parAllInAndOut = {   parCompanyId,
                                                     parEmpId, 
@@ -379,9 +379,9 @@ namespace PelreRia
                     }
 
                     if (strInsert == "Y")
-                        InsertInAndOutDetails(System.Convert.ToString(inClk_EmpId),
-                                                System.Convert.ToString(inClk_DeviceId),
-                                                DateTime.Parse(System.Convert.ToString(inClk_Date), CI).ToShortDateString(), System.Convert.ToString(inClk_Time),
+                        InsertInAndOutDetails(inClk_EmpId,
+                                                inClk_DeviceId,
+                                                DateTime.Parse(inClk_Date, CI).ToShortDateString(), inClk_Time,
                                                 strPunchType, inClk_Remarks, inClk_User, inClk_Status,
                                                 "I", "");
 
@@ -405,13 +405,13 @@ namespace PelreRia
             try
             {
 
-                SqlParameter parEmpNo = new SqlParameter("@inClk_EmpId", (object)inClk_EmpId);
-                SqlParameter parOutDeviceId = new SqlParameter("@strOutDeviceId", (object)strInDeviceId);
+                SqlParameter parEmpNo = new SqlParameter("@inClk_EmpId", inClk_EmpId);
+                SqlParameter parOutDeviceId = new SqlParameter("@strOutDeviceId", strInDeviceId);
                 // The combined date-time string goes as @strInDateTime for both directions, with
                 // @Type choosing in or out.
                 SqlParameter parInDateTime = new SqlParameter("@strInDateTime", strOutDateTime);
                 SqlParameter parClockDate = new SqlParameter("@gstrClockDate", gstrClockDate);
-                SqlParameter parType = new SqlParameter("@Type", (object)Type);
+                SqlParameter parType = new SqlParameter("@Type", Type);
 
                 SqlParameter[] paroAlreadyExists = { parEmpNo, parOutDeviceId, parInDateTime, parClockDate, parType };
                 // A failure is logged and rethrown, so InsertUpdateInDetails and
@@ -437,8 +437,8 @@ namespace PelreRia
 
                 SqlParameter parInDateTime = new SqlParameter("@strInDateTime", strInDateTime);
                 SqlParameter parOutDateTime = new SqlParameter("@strOutDateTime", strOutDateTime);
-                SqlParameter parEmpNo = new SqlParameter("@inClk_EmpId", (object)inClk_EmpId);
-                SqlParameter parType = new SqlParameter("@Type", (object)Type);
+                SqlParameter parEmpNo = new SqlParameter("@inClk_EmpId", inClk_EmpId);
+                SqlParameter parType = new SqlParameter("@Type", Type);
 
                 SqlParameter[] paroNonMappedData = { parInDateTime, parOutDateTime, parEmpNo, parType };
                 dtNonMappedData = objDatafunction.GettingDatasetUsingParameter(paroNonMappedData, "Proc_TA_CheckingAnyNonMappedInDataExists");
@@ -519,7 +519,7 @@ namespace PelreRia
                             // time, but takes the current punch's type, remarks, user and status.
                             InsertOutDetails(strEmpId, strOutDeviceId1,
                                                 DateTime.Parse(strOutDate, CI).ToShortDateString(), strOutTime,
-                                                System.Convert.ToString(inClk_Type), inClk_Remarks,
+                                                inClk_Type, inClk_Remarks,
                                                 inClk_User, inClk_Status);
                         }
                     }
@@ -527,9 +527,9 @@ namespace PelreRia
 
                     else
                     {
-                        InsertUpdateOutDetails(System.Convert.ToString(inClk_EmpId), System.Convert.ToString(inClk_DeviceId), DateTime.Parse(System.Convert.ToString(inClk_Date), CI).ToShortDateString(),
-                                             System.Convert.ToString(inClk_Time),
-                                             System.Convert.ToString(inClk_Type), inClk_Remarks, inClk_User,
+                        InsertUpdateOutDetails(inClk_EmpId, inClk_DeviceId, DateTime.Parse(inClk_Date, CI).ToShortDateString(),
+                                             inClk_Time,
+                                             inClk_Type, inClk_Remarks, inClk_User,
                                              inClk_Status, strInDeviceId);
                     }
                 }
@@ -648,8 +648,8 @@ namespace PelreRia
                         }
                     }
                     if (strInsert == "Y")
-                        InsertOutDetails(System.Convert.ToString(inClk_EmpId), System.Convert.ToString(inClk_DeviceId),
-                                DateTime.Parse(System.Convert.ToString(inClk_Date), CI).ToShortDateString(), System.Convert.ToString(inClk_Time),
+                        InsertOutDetails(inClk_EmpId, inClk_DeviceId,
+                                DateTime.Parse(inClk_Date, CI).ToShortDateString(), inClk_Time,
                                 strPunchType, inClk_Remarks,
                                 inClk_User, inClk_Status);
 
@@ -680,12 +680,12 @@ namespace PelreRia
 
                 // The whole pairing is done by Proc_Ta_MappingCorrespondingPunches. This method
                 // only passes the punch and clock date through.
-                SqlParameter parSwipeCardNo = new SqlParameter("@clk_empid", (object)inClk_EmpId);
-                SqlParameter parInOrOutDeviceId = new SqlParameter("@clk_InOrOutDeviceId", (object)inClk_DeviceId);
-                SqlParameter parInOrOutDate = new SqlParameter("@clk_InOrOutDate", (object)inClk_Date);
-                SqlParameter parInOrOutTime = new SqlParameter("@clk_InOrOutTime", (object)inClk_Time);
-                SqlParameter parInOrOutPunchType = new SqlParameter("@clk_InOrOutPunchType", (object)inClk_Type);
-                SqlParameter parClockDate = new SqlParameter("@clk_date", (object)clk_date);
+                SqlParameter parSwipeCardNo = new SqlParameter("@clk_empid", inClk_EmpId);
+                SqlParameter parInOrOutDeviceId = new SqlParameter("@clk_InOrOutDeviceId", inClk_DeviceId);
+                SqlParameter parInOrOutDate = new SqlParameter("@clk_InOrOutDate", inClk_Date);
+                SqlParameter parInOrOutTime = new SqlParameter("@clk_InOrOutTime", inClk_Time);
+                SqlParameter parInOrOutPunchType = new SqlParameter("@clk_InOrOutPunchType", inClk_Type);
+                SqlParameter parClockDate = new SqlParameter("@clk_date", clk_date);
 
                 SqlParameter[] paroDetails = { parSwipeCardNo, parInOrOutDeviceId, parInOrOutDate, parInOrOutTime, parInOrOutPunchType,parClockDate };
                 objDatafunction.ExecuteQueryUsingParameter(paroDetails, "Proc_Ta_MappingCorrespondingPunches");

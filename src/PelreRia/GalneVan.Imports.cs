@@ -139,7 +139,7 @@ namespace PelreRia
                             // The date is reparsed with CI, so the short-date text made above must
                             // be readable under CI. Convert.ToString then passes it as a full
                             // date-time string with a midnight time.
-                            InsertRawDataDetails(Convert.ToString(dr[strColCardNo]), Convert.ToString(dr[strColReaderNo]), Convert.ToString(DateTime.Parse(strdatelog, CI)), Convert.ToString(strtimelog), Convert.ToString(strlogType));
+                            InsertRawDataDetails(Convert.ToString(dr[strColCardNo]), Convert.ToString(dr[strColReaderNo]), Convert.ToString(DateTime.Parse(strdatelog, CI)), strtimelog, strlogType);
                         }
 
 
@@ -218,7 +218,7 @@ namespace PelreRia
                         {
                             strlogType = Convert.ToString(dr[strColReaderNo]);
 
-                            InsertRawDataDetails(Convert.ToString(dr[strColCardNo]), Convert.ToString(dr[strColReaderNo]), Convert.ToString(DateTime.Parse(strdatelog, CI)), Convert.ToString(strtimelog), Convert.ToString(strlogType));
+                            InsertRawDataDetails(Convert.ToString(dr[strColCardNo]), Convert.ToString(dr[strColReaderNo]), Convert.ToString(DateTime.Parse(strdatelog, CI)), strtimelog, strlogType);
                         }
 
 

@@ -608,13 +608,13 @@ namespace PelreRia
                             // The date is normalised through CI and the current short date pattern
                             // before it is passed on, while the existence check above was given
                             // the date text as received.
-                            ReplaceInDetails(Convert.ToString(inClk_EmpId), Convert.ToString(inClk_DeviceId),
-                                DateTime.Parse(Convert.ToString(inClk_Date), CI).ToShortDateString(), Convert.ToString(inClk_Time),
+                            ReplaceInDetails(inClk_EmpId, inClk_DeviceId,
+                                DateTime.Parse(inClk_Date, CI).ToShortDateString(), inClk_Time,
                                 strPunch, inClk_Remarks, inClk_User, inClk_Status);
                             break;
                         case "O":
-                            ReplaceOutDetails(Convert.ToString(inClk_EmpId), Convert.ToString(inClk_DeviceId),
-                                DateTime.Parse(Convert.ToString(inClk_Date), CI).ToShortDateString(), Convert.ToString(inClk_Time),
+                            ReplaceOutDetails(inClk_EmpId, inClk_DeviceId,
+                                DateTime.Parse(inClk_Date, CI).ToShortDateString(), inClk_Time,
                                 strPunch, inClk_Remarks, inClk_User, inClk_Status);
                             break;
                     }

@@ -30,11 +30,11 @@ namespace RenvelioCollectRawConsole
         {
             return new[]
             {
-                new SqlParameter("@DetailId",         (object)DetailId),
-                new SqlParameter("@RecordId",         (object)RecordId),
-                new SqlParameter("@EmployeeId",       (object)EmployeeId),
+                new SqlParameter("@DetailId",         DetailId),
+                new SqlParameter("@RecordId",         RecordId),
+                new SqlParameter("@EmployeeId",       EmployeeId),
                 new SqlParameter("@Date",             Date.Date),
-                new SqlParameter("@ApprovalStatus",   (object)ApprovalStatus)
+                new SqlParameter("@ApprovalStatus",   ApprovalStatus)
             };
         }
 
@@ -46,9 +46,9 @@ namespace RenvelioCollectRawConsole
         {
             return new[]
             {
-                new SqlParameter("@DetailId",       (object)DetailId),
-                new SqlParameter("@RecordId",       (object)RecordId),
-                new SqlParameter("@ZohoEmployeeId", (object)EmployeeId),
+                new SqlParameter("@DetailId",       DetailId),
+                new SqlParameter("@RecordId",       RecordId),
+                new SqlParameter("@ZohoEmployeeId", EmployeeId),
                 new SqlParameter("@EmployeeCodeId", EmployeeCodeId == null ? (object)DBNull.Value : EmployeeCodeId),
                 new SqlParameter("@EmployeeName",   EmployeeName == null ? (object)DBNull.Value : EmployeeName),
                 new SqlParameter("@RegDate",        Date.Date),
@@ -78,8 +78,8 @@ namespace RenvelioCollectRawConsole
         {
             return new[]
             {
-                new SqlParameter("@ZohoRecordId", (object)RecordId),
-                new SqlParameter("@EmployeeId", (object)EmployeeId),
+                new SqlParameter("@ZohoRecordId", RecordId),
+                new SqlParameter("@EmployeeId", EmployeeId),
                 new SqlParameter("@FromDate", FromDate.Date),
                 new SqlParameter("@ToDate", ToDate.Date),
                 new SqlParameter("@Reason", Reason == null ? (object)DBNull.Value : Reason),
@@ -166,7 +166,6 @@ namespace RenvelioCollectRawConsole
             List<Newtonsoft.Json.Linq.JToken> items;
             if (list == null)
             {
-                // "report" keyed by employee - the key itself, when there is no employee object with an id inside.
                 var byEmployee = FindList(root, "report", 0, attendance);
                 // A "report" object keyed by employee: the nested employee id wins, otherwise the
                 // key itself is the id.
